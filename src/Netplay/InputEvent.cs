@@ -1,0 +1,10 @@
+namespace ASE.Netplay;
+
+/// <summary>
+/// One change in the machine's external controls, applied identically on
+/// every machine at one agreed-upon instant (HANDLING.md §1, §9).
+/// </summary>
+public readonly record struct InputEvent(
+    EventKind Kind,
+    int A,
+    int B = 0);

@@ -1,0 +1,26 @@
+using System.Security.Cryptography;
+
+namespace ASE.Netplay;
+
+/// <summary>
+/// Hashing of the machine's state (HANDLING.md §16).
+/// </summary>
+internal static class MachineHash
+{
+    /// <summary>A write-only stream that feeds everything written to it into a hash.</summary>
+    private sealed class HashSink(IncrementalHash hash) : Stream
+    {
+        public override void Write(byte[] buffer, int offset, int count) => hash.AppendData(buffer, offset, count);
+        public override void Write(ReadOnlySpan<byte> buffer) => hash.AppendData(buffer);
+        public override void WriteByte(byte value) => hash.AppendData([value]);
+        public override bool CanRead => false;
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() { }
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+    }
+}
