@@ -9,8 +9,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Config;
-using TinyDialogsNet;
+using static ASE.Config;
 using ASE.Netplay;
 
 namespace ASE
@@ -33,7 +32,7 @@ namespace ASE
             Steps.HostKind => "Choose the game mode and where your players are.",
             Steps.GuestWay => "Choose where to find the host's game.",
             Steps.HostSetup or Steps.HostLobby => "Host · " + KindName(_hostKind),
-            _ => _guestWay == NetSession.GuestWays.Lan ? "Join · A game on your network"
+            _ => _guestWay == NetSession.GuestWays.LocalNetwork ? "Join · A game on your network"
                                                        : "Join · A game over the Internet",
         };
 
@@ -163,7 +162,6 @@ namespace ASE
             };
         }
 
-        private readonly Dictionary<int, TextBlock> _rttLabels = new();
 
         private Control PlayerRow(PeerInfo p)
         {
@@ -380,7 +378,7 @@ namespace ASE
         {
             if (_step != Steps.GuestSetup) return;
             // Joining by address needs no game selected.
-            ButtonPrimary.IsEnabled = _guestWay != NetSession.GuestWays.Lan
+            ButtonPrimary.IsEnabled = _guestWay != NetSession.GuestWays.LocalNetwork
                 || ListGames.SelectedItem != null;
         }
 

@@ -33,6 +33,20 @@ namespace ASE
 		public TimeWarpWindow()
 		{
 			InitializeComponent();
+
+			_moments = TimeWarp.Moments;
+			_now = TimeWarp.Frame;
+			foreach (var moment in _moments) PanelStrip.Children.Add(Item(moment));
+			SliderMoment.Maximum = Math.Max(0, _moments.Count - 1);
+			_chosen = -1;
+			Choose(_moments.Count - 1);
+
+			_syncing = true;
+			SwitchTimeWarp.IsChecked = TimeWarp.Enabled;
+			_syncing = false;
+
+			Current = this;
+			KeyDown += OnKeyDown;
 			RefreshState();
 		}
 

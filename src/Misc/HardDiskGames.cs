@@ -1,7 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
-using ASE.Config;
+using static ASE.Config;
 using ASE.Models;
 
 namespace ASE;

@@ -426,7 +426,7 @@ public sealed class LockstepExchange
             ? null
             : r.Bytes((int)Math.Min(size, int.MaxValue)).ToArray();
         command = null;
-        if (!r.Ok || r.Remaining != 0 || kind is not (CommandKind.Media or CommandKind.FdcFlush) || drive > 1)
+        if (!r.Ok || r.Remaining != 0 || kind is not (CommandKind.Media or CommandKind.FdcFlush or CommandKind.Nop) || drive > 1)
             return false;
         command = new FrameCommand(kind, drive, payload);
         return true;

@@ -66,6 +66,21 @@ internal sealed partial class PacketProtection : IDisposable
 			: new PacketProtection(guestKey, guestIv, hostKey, hostIv);
 	}
 
+	/// <summary>Seals the plaintext for the receiver's connection under the next
+	/// packet number; returns the datagram's length.</summary>
+	public int Seal(uint connectionId, ReadOnlySpan<byte> plaintext, Span<byte> datagram)
+	{
+		var number = _nextPacket++;
+		datagram[0] = 0x10;
+		BinaryPrimitives.WriteUInt32BigEndian(datagram[1..], connectionId);
+		BinaryPrimitives.WriteUInt64BigEndian(datagram[PacketNumberOffset..], number);
+
+		Span<byte> nonce = stackalloc byte[IvSize];
+		MakeNonce(_sendIv, number, nonce);
+		_sendAead.Encrypt(nonce, plaintext, datagram.Slice(HeaderSize, plaintext.Length), datagram.Slice(HeaderSize + plaintext.Length, TagSize), datagram[..HeaderSize]);
+		return HeaderSize + plaintext.Length + TagSize;
+	}
+
 	/// <summary>False if the datagram doesn't verify or is a replay of one
 	/// already opened; otherwise the plaintext length is in length.</summary>
 	public bool TryOpen(ReadOnlySpan<byte> datagram, Span<byte> plaintext, out int length, out ulong number)

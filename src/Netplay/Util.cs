@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Security.Cryptography;
 
 namespace ASE.Netplay;
@@ -7,6 +8,24 @@ namespace ASE.Netplay;
 /// </summary>
 internal static class MachineHash
 {
+    /// <summary>
+    /// A 64-bit hash of the machine's state: the machine, MachineRandom, and the disks in the drives (not the
+    /// files they came from). Equal on every computer that ran the same snapshot with the same input.
+    /// </summary>
+    public static ulong Compute()
+    {
+        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        var w = new Snapshot.Writer(new HashSink(hash));
+        lock (ASEMain.MachineLock)
+        {
+            ASEMain.WriteState(w);
+            MachineRandom.SaveState(w);
+            ASEMain.Drive(0).WriteContents(w);
+            ASEMain.Drive(1).WriteContents(w);
+        }
+        return BinaryPrimitives.ReadUInt64BigEndian(hash.GetHashAndReset());
+    }
+
     /// <summary>A write-only stream that feeds everything written to it into a hash.</summary>
     private sealed class HashSink(IncrementalHash hash) : Stream
     {

@@ -5,7 +5,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Config;
+using static ASE.Config;
 using ASE.Netplay;
 using System;
 using System.Collections.Generic;
@@ -86,7 +86,7 @@ namespace ASE
             // a discovery listener or a signaling connection left running would hold a port
             // (or a server) for a window nobody is looking at. A role or a game keeps going;
             // the game window's menu is where those are ended.
-            if (NetSession.Role == NetSession.Roles.Guest && NetSession.GuestState == NetSession.GuestStates.Idle)
+            if (NetSession.Role == NetSession.Roles.Guest && NetSession.GuestState == NetSession.GuestStates.Searching)
                 NetSession.Stop();
         }
 
@@ -117,7 +117,7 @@ namespace ASE
                 ShowError("An invitation link arrived, but you are hosting a game: stop hosting to join somebody else's.");
                 return;
             }
-            if (NetSession.Role == NetSession.Roles.Guest && NetSession.GuestState != NetSession.GuestStates.Idle)
+            if (NetSession.Role == NetSession.Roles.Guest && NetSession.GuestState != NetSession.GuestStates.Searching)
             {
                 ShowError("An invitation link arrived, but you are already in a game: leave it to join another.");
                 return;
@@ -138,7 +138,7 @@ namespace ASE
                 case NetSession.Roles.Host:
                     return Steps.HostLobby;
                 case NetSession.Roles.Guest:
-                    return NetSession.GuestState != NetSession.GuestStates.Idle ? Steps.GuestLobby : null;
+                    return NetSession.GuestState != NetSession.GuestStates.Searching ? Steps.GuestLobby : null;
                 default:
                     return null;
             }
@@ -151,7 +151,7 @@ namespace ASE
         void Go(Steps step)
         {
             if (_step == Steps.GuestSetup && (step == Steps.Role || step == Steps.GuestWay)
-                && NetSession.Role == NetSession.Roles.Guest && NetSession.GuestState == NetSession.GuestStates.Idle)
+                && NetSession.Role == NetSession.Roles.Guest && NetSession.GuestState == NetSession.GuestStates.Searching)
             {
                 NetSession.Stop();
                 _games.Clear();
@@ -184,9 +184,9 @@ namespace ASE
             else if (card == CardJoin) Go(Steps.GuestWay);
             else if (card == CardTogetherLan || card == CardTogetherInternet || card == CardMidi || card == CardNullModem)
             {
-                _hostKind = card == CardTogetherLan ? NetSession.HostKinds.TogetherLan
+                _hostKind = card == CardTogetherLan ? NetSession.HostKinds.TogetherLocal
                     : card == CardTogetherInternet ? NetSession.HostKinds.TogetherInternet
-                    : card == CardMidi ? NetSession.HostKinds.Midi
+                    : card == CardMidi ? NetSession.HostKinds.MidiCable
                     : NetSession.HostKinds.NullModem;
                 Go(Steps.HostSetup);
             }
@@ -286,7 +286,7 @@ namespace ASE
             PanelSetupHint.IsVisible = setup;
             TextSetupHint.Text = SetupHint();
 
-            CardInvite.IsVisible = lobby && _hostKind != NetSession.HostKinds.TogetherLan;
+            CardInvite.IsVisible = lobby && _hostKind != NetSession.HostKinds.TogetherLocal;
             CardPlayers.IsVisible = lobby;
             CardTogether.IsVisible = lobby && hosting;
             ExpanderAddresses.IsVisible = lobby;

@@ -535,7 +535,7 @@ namespace ASE.Netplay
         }
 
         public static void StopSharing()
-            => Lockstep.Stop("the host stopped playing together", announce: true);
+            => Lockstep.Stop("the host stopped playing together", tellGuests: true);
 
         /// <summary>The MIDI ring as this player sees it, or null when there is none.</summary>
         public static string? MidiLinkText
@@ -583,7 +583,31 @@ namespace ASE.Netplay
         public static NatKind Nat => _nat;
 
         /// <summary>The STUN servers asked, for the dialog to name.</summary>
-        public static string StunServers => string.Join(" and ", Stun.Servers.Select(s => s.Item1));
+        public static string StunServers => string.Join(" and ", StunList().Select(s => s.host));
+
+        /// <summary>The STUN servers set by NetplayStunServers ("host[:port], ..."), or the public ones when it is empty.</summary>
+        private static IReadOnlyList<(string host, int port)> StunList() =>
+            string.IsNullOrWhiteSpace(Config.ConfigOptions.RunninConfig.NetplayStunServers) ? Stun.Servers
+            : Config.ConfigOptions.RunninConfig.NetplayStunServers.Split(',')
+                .Select(s => TryParseAddress(s, Stun.DefaultPort, out var host, out var port) ? (host, port) : default)
+                .Where(s => s.host != null).ToList();
+
+        /// <summary>The router set by NetplayRouter ("address[:port]"), asked instead of the system's gateways;
+        /// null when it is empty.</summary>
+        private static PortMapperOptions? RouterOptions()
+        {
+            if (!TryParseAddress(Config.ConfigOptions.RunninConfig.NetplayRouter, 0, out var host, out var port)
+                    || !IPAddress.TryParse(host, out var router))
+                return null;
+            var defaults = PortMapperOptions.Default;
+            return new PortMapperOptions
+            {
+                Gateways = new[] { router },
+                PmpPort = port == 0 ? defaults.PmpPort : port,
+                SsdpTarget = new IPEndPoint(router, port == 0 ? defaults.SsdpTarget.Port : port),
+                AllowLoopback = IPAddress.IsLoopback(router),
+            };
+        }
 
         /// <summary>Ask the router and the STUN servers what this computer looks like and make the
         /// invitation code. Returns an error to show, or null.</summary>
@@ -809,7 +833,7 @@ namespace ASE.Netplay
                 return await PortMapping.Open(port,
                     message => Dispatcher.UIThread.Post(() =>
                         ColoredConsole.WriteLine("Online play: " + message, Config.ConfigOptions.DebugModes.Quiet)),
-                    null, default).ConfigureAwait(false);
+                    RouterOptions(), default).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -870,7 +894,7 @@ namespace ASE.Netplay
         {
             var servers = new List<IPEndPoint>();
             var names = new Dictionary<IPEndPoint, string>();
-            foreach (var (host, port) in Stun.Servers)
+            foreach (var (host, port) in StunList())
             {
                 try
                 {

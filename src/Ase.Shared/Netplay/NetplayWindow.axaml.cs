@@ -10,8 +10,8 @@ using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using System.Threading.Tasks;
-using Config;
-using static Config.ConfigOptions;
+using static ASE.Config;
+using static ASE.Config.ConfigOptions;
 
 namespace ASE
 {

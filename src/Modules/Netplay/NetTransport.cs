@@ -413,6 +413,22 @@ public sealed partial class NetTransport : IDisposable
         Volatile.Write(ref _wakePending, 0);
     }
 
+    /// <summary>Read every datagram waiting on the socket and hand each on; a
+    /// socket error (none left, or one reported back) ends the drain.</summary>
+    private void Drain(Socket socket)
+    {
+        EndPoint from = new IPEndPoint(socket.AddressFamily == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any, 0);
+        try
+        {
+            while (true)
+            {
+                var length = socket.ReceiveFrom(_rx, ref from);
+                Dispatch(_rx.AsSpan(0, length), (IPEndPoint)from, socket);
+            }
+        }
+        catch (SocketException) { }
+    }
+
     private void RunCommands()
     {
         while (_commands.TryDequeue(out var c)) c();
@@ -859,7 +875,7 @@ public sealed partial class NetTransport : IDisposable
         if (CandidateIndex(from) < 0 && AdoptCandidate(from) < 0) return;
         byte[]? secret; secret = a.Keys.Agree(publicKey);
         if (secret == null) return;
-        var protection = PacketProtection.Create(secret, a.Nonce, helloHash, a.Keys.PublicKey, publicKey, server: false, codeSecret: a.CodeSecret);
+        var protection = PacketProtection.Create(secret, a.Nonce, helloHash, a.Keys.PublicKey, publicKey, isHost: false, codeSecret: a.CodeSecret);
         CryptographicOperations.ZeroMemory(secret);
         var peer = new NetPeer(a.ConnectionId, connectionId, false, from, socket, protection, now) { WithCode = a.CodeSecret != null };
         _peers[peer.LocalId] = peer;
@@ -937,7 +953,7 @@ public sealed partial class NetTransport : IDisposable
             byte[]? secret; secret = keys.Agree(publicKey);
             if (secret == null) return;
             var helloHash = RandomNumberGenerator.GetBytes(16);
-            var protection = PacketProtection.Create(secret, nonce, helloHash, publicKey, keys.PublicKey, server: true, codeSecret: withCode ? _codeSecret : null);
+            var protection = PacketProtection.Create(secret, nonce, helloHash, publicKey, keys.PublicKey, isHost: true, codeSecret: withCode ? _codeSecret : null);
             CryptographicOperations.ZeroMemory(secret);
             var peer = new NetPeer(NewConnectionId(), connectionId, true, from, socket, protection, now)
                 { GuestNonce = nonce.ToArray(), WithCode = withCode };
