@@ -63,7 +63,7 @@ public sealed class Router : IDisposable
         using var router = new Router(mode, args.Length > 1 ? int.Parse(args[1]) : 5351,
             args.Length > 2 ? IPAddress.Parse(args[2]) : null);
         Console.WriteLine($"router: {mode} on 127.0.0.1:{router.Port} (UDP)"
-            + (router._http is null ? "" : $", description and control on http://127.0.0.1:{HttpPort(router)}/")
+            + (router._http is null ? "" : $", description and control on http://127.0.0.1:{router.HttpPort}/")
             + $"; outside address {router._outside}");
         await Stopping.Signal();
         return 0;
@@ -79,7 +79,7 @@ public sealed class Router : IDisposable
         }
     }
 
-    private static int HttpPort(Router router) => ((IPEndPoint)router._http!.LocalEndpoint).Port;
+    private int HttpPort => ((IPEndPoint)_http!.LocalEndpoint).Port;
 
     // ------------------------------------------------------------------ the table
 
@@ -230,7 +230,7 @@ public sealed class Router : IDisposable
             return null;
         return Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=120\r\nEXT:\r\nST: {st}\r\n"
             + $"USN: uuid:a5e0a5e0-0000-4000-8000-000000000001::{st}\r\nSERVER: Linux UPnP/1.1 ase-stubs/1\r\n"
-            + $"LOCATION: http://127.0.0.1:{HttpPort(this)}/rootDesc.xml\r\n\r\n");
+            + $"LOCATION: http://127.0.0.1:{HttpPort}/rootDesc.xml\r\n\r\n");
     }
 
     // ------------------------------------------------------------------ UPnP description and control

@@ -57,9 +57,7 @@ public sealed class WebSite : IDisposable
         }
         using var site = new WebSite(port);
         Console.WriteLine($"invitation website on {site.Address}");
-        var stop = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-        await stop.Task;
+        await Stopping.Signal();
         return 0;
     }
 

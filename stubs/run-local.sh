@@ -20,8 +20,8 @@ for i in $(seq 1 "$instances"); do
 {
   "TosImage": "$tos",
   "NetplayPlayerName": "Player $i",
-  "NetplayPort": $((19850 + i)),
-  "NetplayStunServers": "127.0.0.1:3478",
+  "NetplayPort": 19850,
+  "NetplayStunServers": "127.0.0.1:3478, 127.0.0.1:3479",
   "NetplayRouter": "127.0.0.1:5351",
   "NetplayWebUrl": "http://127.0.0.1:8080/"
 }
@@ -34,6 +34,7 @@ unshare -rn bash -c '
     ip link set lo up
     trap "kill \$(jobs -p) 2>/dev/null" EXIT
     dotnet run --no-build --project stubs -- stun 3478 &
+    dotnet run --no-build --project stubs -- stun 3479 &
     dotnet run --no-build --project stubs -- router "$ROUTER" 5351 &
     dotnet run --no-build --project stubs -- web 8080 &
     for i in $(seq 2 "$INSTANCES"); do XDG_CONFIG_HOME="$WORK/ase$i" dotnet run --no-build --project src & done

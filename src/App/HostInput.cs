@@ -23,7 +23,7 @@ public static class HostInput
             [Key.Escape] = 0x01, [Key.OemMinus] = 0x0C, [Key.OemPlus] = 0x0D, [Key.Back] = 0x0E, [Key.Tab] = 0x0F,
             [Key.OemOpenBrackets] = 0x1A, [Key.OemCloseBrackets] = 0x1B, [Key.Return] = 0x1C,
             [Key.LeftCtrl] = 0x1D, [Key.RightCtrl] = 0x1D, [Key.OemSemicolon] = 0x27, [Key.OemQuotes] = 0x28,
-            [Key.OemTilde] = 0x29, [Key.LeftShift] = 0x2A, [Key.OemBackslash] = 0x2B, [Key.OemComma] = 0x33,
+            [Key.OemTilde] = 0x29, [Key.LeftShift] = 0x2A, [Key.OemPipe] = 0x2B, [Key.OemBackslash] = 0x60, [Key.OemComma] = 0x33,
             [Key.OemPeriod] = 0x34, [Key.OemQuestion] = 0x35, [Key.RightShift] = 0x36,
             [Key.LeftAlt] = 0x38, [Key.RightAlt] = 0x38, [Key.Space] = 0x39, [Key.CapsLock] = 0x3A,
             [Key.Home] = 0x47, [Key.Up] = 0x48, [Key.Left] = 0x4B, [Key.Right] = 0x4D, [Key.Down] = 0x50,

@@ -19,7 +19,7 @@ namespace ASE;
 public partial class MainWindow : Window
 {
     private readonly Image _screen = new() { Stretch = Stretch.Uniform };
-    private readonly TextBlock _status = new() { Margin = new Thickness(8, 3), TextTrimming = TextTrimming.CharacterEllipsis };
+    private readonly TextBlock _status = new() { Margin = new Thickness(8, 3), TextWrapping = TextWrapping.Wrap };
     private readonly TextBlock _session = new() { Margin = new Thickness(8, 3), HorizontalAlignment = HorizontalAlignment.Right };
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(20) };
 
@@ -307,7 +307,7 @@ public partial class MainWindow : Window
         _cursorHidden = captured;
         _lastPointer = null;
         Cursor = captured ? new Cursor(StandardCursorType.None) : Cursor.Default;
-        if (captured) SetStatusBarText("The machine has the mouse: Esc gives it back.");
+        SetStatusBarText(captured ? "The machine has the mouse: Esc gives it back." : "Click the screen to give the machine the mouse.");
     }
 
     // ----- closing ------------------------------------------------------------

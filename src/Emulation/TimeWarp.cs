@@ -16,7 +16,7 @@ public static class TimeWarp
     private const long KeptFrames = 60 * (long)FramesPerSecond;
 
     /// <summary>The thumbnail is the screen shrunk by this much each way.</summary>
-    private const int Shrink = 4;
+    private const int Shrink = 2;
 
     /// <summary>One kept moment: the frame it was kept at, its thumbnail and the machine's snapshot.</summary>
     public sealed record Moment(long Frame, uint[] Thumbnail, int ThumbWidth, int ThumbHeight, byte[] Snapshot);
@@ -83,14 +83,26 @@ public static class TimeWarp
 
         var snapshot = Snapshot.SaveToBytes(true, false);
 
-        // The thumbnail: every Shrink-th pixel of every Shrink-th line.
+        // The thumbnail: each Shrink x Shrink block of the screen averaged into one pixel.
         _screen ??= new uint[ASEMain.ScreenWidth * ASEMain.ScreenHeight];
         ASEMain.CopyScreen(_screen);
         int width = ASEMain.ScreenWidth / Shrink, height = ASEMain.ScreenHeight / Shrink;
         var thumbnail = new uint[width * height];
         for (int y = 0; y < height; y++)
             for (int x = 0; x < width; x++)
-                thumbnail[y * width + x] = _screen[y * Shrink * ASEMain.ScreenWidth + x * Shrink];
+            {
+                uint r = 0, g = 0, b = 0;
+                for (int dy = 0; dy < Shrink; dy++)
+                    for (int dx = 0; dx < Shrink; dx++)
+                    {
+                        uint p = _screen[(y * Shrink + dy) * ASEMain.ScreenWidth + x * Shrink + dx];
+                        r += p & 0xFF;
+                        g += p >> 8 & 0xFF;
+                        b += p >> 16 & 0xFF;
+                    }
+                const int n = Shrink * Shrink;
+                thumbnail[y * width + x] = 0xFF000000u | b / n << 16 | g / n << 8 | r / n;
+            }
 
         lock (_lock)
         {

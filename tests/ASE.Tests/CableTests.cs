@@ -5,12 +5,9 @@ using static ASE.Tests.TransportTests;
 
 namespace ASE.Tests;
 
-/// <summary>The cables are one per program, and the machine's ports with them: these run alone.</summary>
-[CollectionDefinition(nameof(CableTests), DisableParallelization = true)]
-public class CableCollection;
-
-/// <summary>The MIDI ring and the null-modem cable over connected transports.</summary>
-[Collection(nameof(CableTests))]
+/// <summary>The MIDI ring and the null-modem cable over connected transports (the cables and the
+/// machine's ports are one per program, hence the machine's collection).</summary>
+[Collection("Machine")]
 public class CableTests
 {
     /// <summary>Every byte the port has taken in since last asked, once there are at least <paramref name="count"/>

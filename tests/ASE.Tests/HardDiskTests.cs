@@ -6,6 +6,7 @@ using Xunit;
 namespace ASE.Tests;
 
 /// <summary>Hard-disk games: library entries built into bootable disk images through HardDiskGames.Start.</summary>
+[Collection("Machine")]
 public sealed class HardDiskTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ase-hdd-").FullName;
