@@ -2,7 +2,7 @@
 # Starts the stand-in servers (STUN, home router, invitation website) and one or two ASE instances,
 # all inside a private network namespace that has only loopback, on the current display. Each ASE has
 # its own XDG_CONFIG_HOME whose config.json points at the stubs and the stand-in TOS image.
-# usage: stubs/run-local.sh [instances: 1|2] [router: pcp|pmp|upnp]   (closing the first ASE ends it all)
+# usage: stubs/run-local.sh [instances: 1, 2, 3...] [router: pcp|pmp|upnp]   (closing the first ASE ends it all)
 set -euo pipefail
 cd "$(dirname "$0")/.."
 instances=${1:-2}
