@@ -46,7 +46,7 @@ namespace ASE
 			_syncing = false;
 
 			Current = this;
-			KeyDown += OnKeyDown;
+			AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
 			RefreshState();
 		}
 

@@ -63,8 +63,9 @@ public partial class MainWindow : Window
         dock.Children.Add(screenArea);
         Content = dock;
 
-        KeyDown += OnKeyDown;
-        KeyUp += OnKeyUp;
+        // On the way in, before the menus and the focus keys can take them.
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(KeyUpEvent, OnKeyUp, RoutingStrategies.Tunnel);
         Deactivated += (_, _) => { ReleaseMouse(); HostInput.ReleaseKeys(); };
         _timer.Tick += OnTick;
         _timer.Start();
@@ -98,7 +99,7 @@ public partial class MainWindow : Window
                 Sub("_Online play",
                     Item("_Host a game…", () => new NetplayWindow(NetplayWindow.Modes.Host).Show(this)),
                     Item("_Join a game…", () => new NetplayWindow(NetplayWindow.Modes.Join).Show(this))),
-                Sub("_Recording",
+                Sub("_Emulation",
                     Item("_Record input", RecordInput),
                     Item("_Play back a recording…", PlayBack),
                     Item("_Stop recording or playback", StopRecording)),
@@ -167,7 +168,7 @@ public partial class MainWindow : Window
     private void RecordInput()
     {
         SetStatusBarText(InputRecording.StartRecording(out var path, out var error)
-            ? $"Recording input into {path}. Recording ▸ Stop ends it."
+            ? $"Recording input into {path}. Emulation ▸ Stop ends it."
             : "Could not start the recording: " + error);
         RefreshSession();
     }

@@ -79,7 +79,7 @@ public static partial class ASEMain
             Draw();
         }
         if (problem == null) return;
-        string text = $"The machine is not running ({problem}): set \"TosImage\" in {Config.ConfigPath} to a TOS image, then Reset.";
+        string text = $"The machine is not running ({problem}): set \"TosImage\" in {Config.ConfigPath} to a TOS image with ASE closed, then start ASE again.";
         ColoredConsole.WriteLine("[[yellow]]" + text + "[[/yellow]]", DebugModes.Quiet);
         Dispatcher.UIThread.Post(() => MainWindow?.SetStatusBarText(text));
     }

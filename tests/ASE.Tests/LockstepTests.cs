@@ -164,3 +164,78 @@ public class LockstepTests
         Assert.Equal((Epoch, 150L, 0xFEDCBA9876543210), (r.U16(), (long)r.U32(), (ulong)r.I64()));
     }
 }
+
+/// <summary>A shared game started as the program starts it: this machine hosts, Ben's end is an exchange and a merger.</summary>
+[Collection("Machine")]
+public sealed class SharedMachineTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("ase-shared-").FullName;
+
+    public void Dispose()
+    {
+        Lockstep.Stop(null, tellGuests: false);
+        Config.ConfigOptions.RunninConfig.TosImage = "";
+        Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public void TheHostsMouseMovesAndClicksTheSharedMachineOnBothEndsAndItsOwnAfterStop()
+    {
+        // the program's start (no window), then the machine switched on
+        new App().OnFrameworkInitializationCompleted();
+        var rom = Path.Combine(_dir, "tos.img");
+        File.WriteAllBytes(rom, new byte[256]);
+        Config.ConfigOptions.RunninConfig.TosImage = rom;
+        ASEMain.ColdStart();
+
+        using var host = NetTransport.StartHost(0, "Anna", Config.Version, 1, out _)!;
+        using var ben = NetTransport.StartGuest("Ben", Config.Version, out _)!;
+        var (benPeer, benHost) = TransportTests.Link(host, ben);
+        host.MessageHook = Lockstep.OnNetworkMessage;
+        host.DatagramHook = Lockstep.OnNetworkDatagram;
+        Assert.Null(Lockstep.Start(host, [new Lockstep.Guest(benPeer, "Ben", Config.Version, 20)]));
+
+        // Ben's end, from the start message as Lockstep.OnStart reads it
+        var r = new Snapshot.Reader(TransportTests.Next<MessageReceived>(ben, m => m.Data[0] == Lockstep.MsgStart).Data);
+        r.U8();
+        ushort epoch = r.U16(); r.I64();
+        int delay = r.U8(), players = r.U8(), you = r.U8();
+        r.Str(); r.Str(); r.Str();
+        MachineSettings.Read(r);
+        var machine = InputState.FromBytes(r.Bytes(InputState.Size))!;
+        InputState[] states = [InputState.FromBytes(r.Bytes(InputState.Size))!, InputState.FromBytes(r.Bytes(InputState.Size))!];
+        var exchange = new LockstepExchange(epoch, players, you, delay);
+        var merger = new InputMerger(states, machine);
+
+        // Anna moves her captured mouse and presses the left button
+        var before = ACIA.View();
+        MachineInput.MouseMotion(12, 0);
+        MachineInput.MouseButton(true, true);
+        var benApplied = new List<InputEvent>();
+        long benFrame = 0;
+        TransportTests.Until(() =>
+        {
+            if (exchange.Ready(benFrame, out _))
+            {
+                exchange.Produce(benFrame + delay, [], 0);
+                var events = new List<(int Player, InputEvent Event)>();
+                exchange.Take(benFrame++, events, []);
+                foreach (var (player, e) in events) merger.Apply(player, e, benApplied);
+            }
+            ben.SendDatagram(benHost, 1, exchange.BuildDatagram(0, benFrame));   // Lockstep's input channel
+            while (ben.TryGetEvent(out var e))
+                if (e is DatagramReceived d) exchange.OnDatagram(0, d.Data);
+            if (MachineInput.FrameReady()) ASEMain.RunFrame();
+            return benFrame > 20 && ASEMain.FrameCount > 20;
+        });
+        var shared = ACIA.View();
+        Assert.Equal((before.X + 12, 2, true), (shared.X, shared.Buttons, shared.Mouse));
+        Assert.Contains(new InputEvent(EventKind.MouseMotion, 12, 0), benApplied);
+        Assert.Contains(new InputEvent(EventKind.MouseButton, 1, 1), benApplied);
+
+        // stopped, the machine is Anna's own again and still follows her mouse
+        Lockstep.Stop(null, tellGuests: false);
+        MachineInput.MouseMotion(-5, 0);
+        Assert.Equal(shared.X - 5, ACIA.View().X);
+    }
+}
