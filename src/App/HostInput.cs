@@ -99,6 +99,8 @@ public static class HostInput
                 case SDL.SDL_EventType.SDL_CONTROLLERDEVICEREMOVED:
                     var gone = SDL.SDL_GameControllerFromInstanceID(ev.cdevice.which);
                     if (_controllers.Remove(gone)) SDL.SDL_GameControllerClose(gone);
+                    // The last one gone: nothing polls the ports any more, so what it held is let go here.
+                    if (_controllers.Count == 0 && _sent > 0) MachineInput.Joysticks(0, 0);
                     _portsInvalid = true;
                     break;
                 case SDL.SDL_EventType.SDL_CONTROLLERBUTTONDOWN:

@@ -248,9 +248,7 @@ public static class InputRecording
         Dispatcher.UIThread.Post(() =>
         {
             var window = ASEMain.MainWindow;
-            if (window is not { IsVisible: true }) return;
-
-            window.OnSessionEnded(text);
+            if (window is { IsVisible: true }) window.OnSessionEnded(text);
             if (_exitWhenDone)
             {
                 _exitWhenDone = false;

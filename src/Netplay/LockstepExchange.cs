@@ -31,7 +31,7 @@ public sealed class LockstepExchange
     private readonly long[,] _acked;
     private readonly long[] _peerFrame;
     private long _taken = -1;
-    private int _rotation;
+    private readonly int[] _rotation;
 
     public LockstepExchange(ushort epoch, int players, int me, int delay)
     {
@@ -45,6 +45,7 @@ public sealed class LockstepExchange
         for (int q = 0; q < players; q++)
             _streams[q] = new Stream { Low = delay, Next = delay };
         _acked = new long[players, players];
+        _rotation = new int[players];
         for (int n = 0; n < players; n++)
             for (int q = 0; q < players; q++)
                 _acked[n, q] = delay;
@@ -212,7 +213,7 @@ public sealed class LockstepExchange
                 ? [.. Enumerable.Range(0, Players).Where(q => q != to)]
                 : [Me];
             // Every assembled message opens on a different stream.
-            int rotation = targets.Length > 1 ? _rotation++ % targets.Length : 0;
+            int rotation = targets.Length > 1 ? _rotation[to]++ % targets.Length : 0;
             for (int r = 0; r < targets.Length; r++)
             {
                 int q = targets[(rotation + r) % targets.Length];

@@ -90,6 +90,25 @@ public class InternetTests
     }
 
     [Fact]
+    public async Task AUpnpRenewalNobodyAnswersIsSaid()
+    {
+        var router = new Router(Router.Modes.Upnp);
+        var options = new PortMapperOptions
+        {
+            Gateways = [Loop], PmpPort = router.Port, SsdpTarget = new(Loop, router.Port),
+            AllowLoopback = true, LifetimeSeconds = 60
+        };
+        var said = new List<string>();
+        var mapping = await PortMapping.Open(40002, s => { lock (said) said.Add(s); }, options);
+        Assert.NotNull(mapping);
+        // the router goes away; the first renewal comes 30 s later
+        router.Dispose();
+        await Task.Delay(TimeSpan.FromSeconds(32));
+        lock (said) Assert.Contains(said, s => s.Contains("renewal was not answered"));
+        await mapping.Release();
+    }
+
+    [Fact]
     public void NatAndReachAreReadFromTheAddresses()
     {
         IPEndPoint At(string a, int port) => new(IPAddress.Parse(a), port);

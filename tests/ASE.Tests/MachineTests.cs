@@ -1,4 +1,6 @@
+using System.Runtime.InteropServices;
 using ASE.Netplay;
+using SDL2;
 using Xunit;
 
 namespace ASE.Tests;
@@ -109,5 +111,27 @@ public sealed class MachineTests : IDisposable
         var newer = (byte[])bytes.Clone();
         newer[9]++;
         Assert.Throws<InvalidDataException>(() => Snapshot.Parse(newer));
+    }
+
+    [Fact]
+    public void AGameControllerDrivesTheJoystickPortAndLetsGoWhenUnplugged()
+    {
+        // SDL found as Program.Main finds it; a virtual controller stands where a real one would be plugged in
+        NativeLibrary.SetDllImportResolver(typeof(SDL).Assembly, (name, _, _) =>
+            name == "SDL2" && NativeLibrary.TryLoad("libSDL2-2.0.so.0", out var h) ? h : IntPtr.Zero);
+        HostInput.PollControllers();
+        int pad = SDL.SDL_JoystickAttachVirtual((int)SDL.SDL_JoystickType.SDL_JOYSTICK_TYPE_GAMECONTROLLER, 6, 15, 0);
+        HostInput.PollControllers();
+        var stick = SDL.SDL_JoystickOpen(pad);
+        SDL.SDL_JoystickSetVirtualButton(stick, (int)SDL.SDL_GameControllerButton.SDL_CONTROLLER_BUTTON_DPAD_UP, 1);
+        SDL.SDL_JoystickUpdate();
+        HostInput.PollControllers();
+        Assert.Equal(1, ACIA.View().Joy1);   // up, on the port games read
+
+        // unplugged while up is held
+        SDL.SDL_JoystickClose(stick);
+        SDL.SDL_JoystickDetachVirtual(pad);
+        HostInput.PollControllers();
+        Assert.Equal(0, ACIA.View().Joy1);
     }
 }

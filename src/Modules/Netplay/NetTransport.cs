@@ -104,7 +104,7 @@ public sealed partial class NetTransport : IDisposable
     private readonly Queue<ulong> _queryNonces = new();
     // this machine's networks (address, mask), refreshed now and then
     private List<(byte[] Address, byte[] Mask)> _localNetworks = new();
-    private long _networksAt = long.MinValue;
+    private long _networksAt = -NetworksRefresh;
 
     // endpoints already noted in the log, so each is reported once
     private readonly HashSet<IPEndPoint> _noted = new();

@@ -236,9 +236,16 @@ public sealed class PortMapping
                     else if (_upnp is not null && _http is not null)
                     {
                         using var soap = new CancellationTokenSource(TimeSpan.FromSeconds(4));
-                        var result = await AddUpnpMapping(_http, _upnp, _local!, InternalPort, ExternalPort,
-                                _options.LifetimeSeconds, soap.Token).ConfigureAwait(false);
-                        if (!result.Ok) _log($"UPnP: the mapping's renewal was refused (error {result.ErrorCode})");
+                        try
+                        {
+                            var result = await AddUpnpMapping(_http, _upnp, _local!, InternalPort, ExternalPort,
+                                    _options.LifetimeSeconds, soap.Token).ConfigureAwait(false);
+                            if (!result.Ok) _log($"UPnP: the mapping's renewal was refused (error {result.ErrorCode})");
+                        }
+                        catch (Exception ex) when (ex is HttpRequestException || ex is OperationCanceledException && !token.IsCancellationRequested)
+                        {
+                            _log($"UPnP: the mapping's renewal was not answered ({ex.GetType().Name}); it gets out of date");
+                        }
                     }
                 }
             }
@@ -630,31 +637,37 @@ public sealed class PortMapping
         try { local = LocalAddressFor(service.Router); }
         catch (SocketException) { http.Dispose(); return null; }
 
-        foreach (var lease in new[] { options.LifetimeSeconds, 0 })
+        try
         {
-            using var soap = CancellationTokenSource.CreateLinkedTokenSource(cancel);
-            soap.CancelAfter(TimeSpan.FromSeconds(3));
-            var result = await AddUpnpMapping(http, service, local, internalPort, internalPort, lease, soap.Token)
-                .ConfigureAwait(false);
-            if (!result.Ok)
+            foreach (var lease in new[] { options.LifetimeSeconds, 0 })
             {
+                using var soap = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+                soap.CancelAfter(TimeSpan.FromSeconds(3));
+                var result = await AddUpnpMapping(http, service, local, internalPort, internalPort, lease, soap.Token)
+                    .ConfigureAwait(false);
                 // A refused attempt may still have taken effect: when the port's mapping
-                // is already ours, the next attempt goes ahead.
-                if (await IsUpnpMappingOurs(http, service, local, internalPort, internalPort, cancel).ConfigureAwait(false))
-                    continue;
-                if (result.ErrorCode == 725 && lease != 0)   // 725 ONLY_PERMANENT_LEASE_SUPPORTED
+                // is already ours, it is kept.
+                if (!result.Ok && !await IsUpnpMappingOurs(http, service, local, internalPort, internalPort, cancel).ConfigureAwait(false))
                 {
-                    log("the router only takes permanent mappings: asking for one with the same description");
-                    continue;
+                    if (result.ErrorCode == 725 && lease != 0)   // 725 ONLY_PERMANENT_LEASE_SUPPORTED
+                    {
+                        log("the router only takes permanent mappings: asking for one with the same description");
+                        continue;
+                    }
+                    log($"the router refused to forward UDP port {internalPort} ({service.ServiceType}, {service.Control}): {result.Error}");
+                    http.Dispose();
+                    return null;
                 }
-                log($"the router refused to forward UDP port {internalPort} ({service.ServiceType}, {service.Control}): {result.Error}");
-                http.Dispose();
-                return null;
+                var mapping = new PortMapping(PortMappingProtocol.Upnp, internalPort, internalPort, null, service.Router,
+                    options, log, http: http, local: local, upnp: service, permanent: lease == 0);
+                if (lease != 0) mapping.KeepRenewing(Math.Max(60, lease / 2));
+                return mapping;
             }
-            var mapping = new PortMapping(PortMappingProtocol.Upnp, internalPort, internalPort, null, service.Router,
-                options, log, http: http, local: local, upnp: service, permanent: lease == 0);
-            if (lease != 0) mapping.KeepRenewing(Math.Max(60, lease / 2));
-            return mapping;
+        }
+        catch (Exception ex) when (ex is SocketException or HttpRequestException or IOException or OperationCanceledException)
+        {
+            // A control URL that refuses or does not answer: the next service gets its turn.
+            log($"the router did not answer at {service.Control} ({ex.GetType().Name})");
         }
         // Permanent mapping refused too: the next service gets its turn.
         http.Dispose();
