@@ -664,12 +664,12 @@ public sealed class PortMapping
                 return mapping;
             }
         }
-        catch (Exception ex) when (ex is SocketException or HttpRequestException or IOException or OperationCanceledException)
+        catch (Exception ex) when (ex is SocketException or HttpRequestException or IOException or OperationCanceledException
+                                   && !cancel.IsCancellationRequested)
         {
             // A control URL that refuses or does not answer: the next service gets its turn.
             log($"the router did not answer at {service.Control} ({ex.GetType().Name})");
         }
-        // Permanent mapping refused too: the next service gets its turn.
         http.Dispose();
         return null;
     }
