@@ -2,7 +2,7 @@ namespace ASE.Netplay;
 
 /// <summary>
 /// One change in the machine's external controls, applied identically on
-/// every machine at one agreed-upon instant (HANDLING.md §1, §9).
+/// every machine at one agreed-upon instant.
 /// </summary>
 public readonly record struct InputEvent(
     EventKind Kind,

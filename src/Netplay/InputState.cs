@@ -30,7 +30,7 @@ public sealed class InputState
 
     /// <summary>
     /// Track one event into this state — keymap-level keys only; synthesized
-    /// keystrokes belong to the emulated keyboard's state (HANDLING.md §8).
+    /// keystrokes belong to the emulated keyboard's state.
     /// </summary>
     public void Track(InputEvent e)
     {
@@ -55,10 +55,10 @@ public sealed class InputState
 
     /// <summary>
     /// What this player's machine contributes to the machine: keys and ports
-    /// always (§9.2 — no exceptions anywhere in the line), mouse only while
-    /// its own machine sees one plugged in (§8, §21.7). Mouse motion belongs
+    /// always (no exceptions anywhere in the line), mouse only while
+    /// its own machine sees one plugged in. Mouse motion belongs
     /// to the mouse it is attached to: it is sent as local input and paced on
-    /// every machine (§13) and never folds into the state.
+    /// every machine and never folds into the state.
     /// </summary>
     public InputState Contribution()
     {
@@ -70,7 +70,7 @@ public sealed class InputState
     /// <summary>
     /// The events that take this state to match the target, mouse connection
     /// first, keys in code order, then ports, then buttons — the change order
-    /// lockstep applies on every machine (§18.1, §21.7, §24 7.2).
+    /// lockstep applies on every machine.
     /// </summary>
     public void DiffTo(InputState target, List<InputEvent> output)
     {
@@ -93,7 +93,7 @@ public sealed class InputState
         if (!target.Mouse && Mouse) output.Add(new InputEvent(EventKind.ConnectMouse, 0));
     }
 
-    /// <summary>Key states and ports low — the reactivation releases (§24 8.3).</summary>
+    /// <summary>Key states and ports low — the reactivation releases.</summary>
     public void ReleaseKeysAndPorts() => _keys0 = _keys1 = Joy0 = Joy1 = 0;
 
     /// <summary>All inputs released — the contributions a machine restarts on.</summary>
@@ -107,7 +107,7 @@ public sealed class InputState
     /// <summary>
     /// Fold another player's contribution into the machine state — key and
     /// port releases from every machine count, so any player's keys survive
-    /// the others releasing theirs (§23.5, §24 7.1).
+    /// the others releasing theirs.
     /// </summary>
     public void Combine(InputState other)
     {
@@ -172,13 +172,13 @@ public sealed class InputState
 }
 
 /// <summary>
-/// The player-input track's resolvers (HANDLING.md §23): one input state per
+/// The player-input track's resolvers: one input state per
 /// player, folded into a single machine state that guards every change —
 /// synthesized events are added only where the machine's keyboard is not
-/// already pressed, released only on the last release or deactivation
-/// (§23.2). The folded machine state stays live while frames are held
-/// (§24 3.2). Apply works on the player-state copy an event arrived for;
-/// Settle runs after frames that changed no input (§24 7.1 step 5).
+/// already pressed, released only on the last release or deactivation.
+/// The folded machine state stays live while frames are held.
+/// Apply works on the player-state copy an event arrived for;
+/// Settle runs after frames that changed no input.
 /// </summary>
 public sealed class InputMerger
 {
@@ -197,12 +197,12 @@ public sealed class InputMerger
     public InputState Machine => _machine.Clone();
 
     /// <summary>Resync after an apply whose synthesized events were dropped
-    /// at the event-queue bound (§24 3.5).</summary>
+    /// at the event-queue bound.</summary>
     public void Settle(List<InputEvent> output) => Update(output);
 
     /// <summary>
     /// Apply one event from player <paramref name="player"/>'s input.
-    /// Mouse motion paces locally (HANDLING.md §13) and never changes
+    /// Mouse motion paces locally and never changes
     /// shared state.
     /// </summary>
     public void Apply(int player, InputEvent e, List<InputEvent> output)
@@ -220,7 +220,7 @@ public sealed class InputMerger
 
     /// <summary>
     /// The local player's machine stops being fed: its contribution
-    /// releases, its mouse disconnects (§24 8.3) — while it waits in a
+    /// releases, its mouse disconnects — while it waits in a
     /// freeze and on every other machine.
     /// </summary>
     public void Leave(InputState local, List<InputEvent> output)

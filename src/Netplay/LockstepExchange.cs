@@ -1,10 +1,10 @@
 namespace ASE.Netplay;
 
 /// <summary>
-/// The lockstep frame exchange (HANDLING.md §25): every player's inputs
+/// The lockstep frame exchange: every player's inputs
 /// travel as a stream of frames; the host relays each stream to the other
 /// players, and a peer sends its own stream to the host. Delivery is by
-/// complete frame, and cumulative acknowledgement travels with it (§25.5);
+/// complete frame, and cumulative acknowledgement travels with it;
 /// a frame is taken only when every player's stream holds it.
 ///
 /// Each player produces its inputs for frame <c>t</c> for <c>t ≥ delay</c>;
@@ -12,7 +12,7 @@ namespace ASE.Netplay;
 /// </summary>
 public sealed class LockstepExchange
 {
-    /// <summary>Session channel (HANDLING.md §25.7).</summary>
+    /// <summary>Session channel.</summary>
     public const byte Channel = 1;
     public const int MaxEventsPerFrame = 100;
     /// <summary>Most UI commands one frame may carry from each player.</summary>
@@ -55,7 +55,7 @@ public sealed class LockstepExchange
     /// <summary>
     /// Record this machine's inputs and commands for frame
     /// <paramref name="frame"/>, the next in sequence. The frame exists;
-    /// what delivery it rides is separate (HANDLING.md §25.4).
+    /// what delivery it rides is separate.
     /// </summary>
     public void Produce(long frame, IReadOnlyList<InputEvent> events, int commands)
     {
@@ -76,7 +76,7 @@ public sealed class LockstepExchange
 
     /// <summary>
     /// Is every player's frame <paramref name="frame"/> inside its stream,
-    /// with all the commands it announces (HANDLING.md §25.5)? Below
+    /// with all the commands it announces? Below
     /// <see cref="Delay"/>, frames are empty for every player and always ready.
     /// </summary>
     public bool Ready(long frame, out int missing)
@@ -139,7 +139,7 @@ public sealed class LockstepExchange
 
     /// <summary>
     /// Drop delivered streams. The host keeps everything any other peer has
-    /// not acknowledged (HANDLING.md §25.7); a peer keeps its own frames the
+    /// not acknowledged; a peer keeps its own frames the
     /// host has not acknowledged. Nothing past the last taken frame is dropped.
     /// </summary>
     private void Trim()
@@ -174,9 +174,9 @@ public sealed class LockstepExchange
     public long PeerFrame(int player) { lock (_lock) return _peerFrame[player]; }
 
     /// <summary>
-    /// One forwarding pass (HANDLING.md §25.9): the host forwards to a
+    /// One forwarding pass: the host forwards to a
     /// receiver every other player's unacknowledged frames, opening on a
-    /// different stream each time (§25.7); a peer sends only its own stream
+    /// different stream each time; a peer sends only its own stream
     /// to its host. Datagrams stay within 1100 bytes.
     /// </summary>
     public byte[] BuildDatagram(int to, long currentFrame)
@@ -190,7 +190,7 @@ public sealed class LockstepExchange
             w.U32((uint)Math.Max(currentFrame, 0));
             if (IsHost)
             {
-                // §25.6: how far the receiver's own stream has arrived here.
+                // How far the receiver's own stream has arrived here.
                 w.U8(1);
                 w.U8((byte)to);
                 w.U32((uint)_streams[to].Next);
@@ -208,7 +208,7 @@ public sealed class LockstepExchange
             int countPos = w.Position;
             w.U8(0);
             int sent = 0;
-            // The host forwards; a peer returns only its own stream (§25.7).
+            // The host forwards; a peer returns only its own stream.
             int[] targets = IsHost
                 ? [.. Enumerable.Range(0, Players).Where(q => q != to)]
                 : [Me];
@@ -251,8 +251,8 @@ public sealed class LockstepExchange
     /// Take a datagram in; false if it is stale, alien, or malformed.
     /// Acknowledgements and frames are accepted from the host always, and
     /// from a peer only while this machine is the host — and a frame's
-    /// sender must be the player whose stream it carries (HANDLING.md
-    /// §25.6, §25.7). Delivery is cumulative; a frame may arrive any number
+    /// sender must be the player whose stream it carries.
+    /// Delivery is cumulative; a frame may arrive any number
     /// of times, and only the next expected frame of a stream is kept.
     /// </summary>
     public bool OnDatagram(int from, ReadOnlySpan<byte> data)
@@ -367,9 +367,9 @@ public sealed class LockstepExchange
     /// <summary>
     /// Record one UI command for position <paramref name="frame"/> of player
     /// <paramref name="player"/>'s stream. This machine's own UI adds only to
-    /// its own stream (HANDLING.md §25.4); the host accepts a peer's commands
+    /// its own stream; the host accepts a peer's commands
     /// for that peer's stream only; a peer accepts commands from the host for
-    /// every stream but its own (§25.9). Returns false for commands not
+    /// every stream but its own. Returns false for commands not
     /// addressed to this machine, for frames already taken, and past the
     /// per-frame bound.
     /// </summary>
@@ -409,7 +409,7 @@ public sealed class LockstepExchange
 
     /// <summary>
     /// Parse a command message; only the two UI commands ride them — media
-    /// changes and disk flushes (HANDLING.md §12.4). Everything else on the
+    /// changes and disk flushes. Everything else on the
     /// channel is session control.
     /// </summary>
     public static bool DecodeCommand(ReadOnlySpan<byte> message,

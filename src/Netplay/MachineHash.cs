@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace ASE.Netplay;
 
 /// <summary>
-/// Hashing of the machine's state (HANDLING.md §16).
+/// Hashing of the machine's state.
 /// </summary>
 internal static class MachineHash
 {
