@@ -18,7 +18,7 @@ namespace ASE.Netplay;
 internal sealed class CookieJar
 {
 	private const long WindowMs = 30_000;
-	private const int CookieSize = 16;
+	private const int CookieSize = NetWire.CookieSize;
 	private readonly byte[] _secret = RandomNumberGenerator.GetBytes(32);
 
 	public byte[] Make(IPEndPoint from, long nowMs) => Compute(from, nowMs / WindowMs);

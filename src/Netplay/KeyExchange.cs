@@ -16,7 +16,7 @@ internal sealed class KeyExchange : IDisposable
 	{
 		_ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
 		var q = _ecdh.ExportParameters(false).Q;
-		PublicKey = new byte[65];
+		PublicKey = new byte[NetWire.PublicKeySize];
 		PublicKey[0] = 0x04;
 		q.X!.CopyTo(PublicKey, 1);
 		q.Y!.CopyTo(PublicKey, 33);
@@ -26,7 +26,7 @@ internal sealed class KeyExchange : IDisposable
 	/// Returns the raw ECDH result, or null on a bad point.</summary>
 	public byte[]? Agree(ReadOnlySpan<byte> theirs)
 	{
-		if (theirs.Length != 65 || theirs[0] != 0x04) return null;
+		if (theirs.Length != NetWire.PublicKeySize || theirs[0] != 0x04) return null;
 		try
 		{
 			using var peer = ECDiffieHellman.Create(new ECParameters

@@ -21,18 +21,18 @@ internal sealed class NetPeer : IDisposable
 	private const long BurstPingInterval = 100;
 	private const int BurstPings = 4;
 
-	private const byte KindPing = 1;
-	private const byte KindPong = 2;
-	private const byte KindAck = 3;
-	private const byte KindStreamData = 4;
-	private const byte KindDatagram = 5;
-	private const byte KindClose = 6;
-	private const int MaxDatagramLength = 1100;
+	private const byte KindPing = NetWire.FramePing;
+	private const byte KindPong = NetWire.FramePong;
+	private const byte KindAck = NetWire.FrameAck;
+	private const byte KindStreamData = NetWire.FrameSegment;
+	private const byte KindDatagram = NetWire.FrameDatagram;
+	private const byte KindClose = NetWire.FrameClose;
+	private const int MaxDatagramLength = NetWire.MaxDatagramData;
 	private const int CloseRepeats = 2;
-	private const int MaxPlaintext = 1171;
-	private const int AckFrameSize = 29;
-	private const int StreamFrameHeader = 8;
-	private const int DatagramFrameHeader = 4;
+	private const int MaxPlaintext = NetWire.MaxPlaintext;
+	private const int AckFrameSize = NetWire.AckFrameSize;
+	private const int StreamFrameHeader = NetWire.SegmentFrameHeader;
+	private const int DatagramFrameHeader = NetWire.DatagramFrameHeader;
 
 	public readonly uint LocalId, RemoteId;
 	public readonly bool IsHostSide;
@@ -122,8 +122,8 @@ internal sealed class NetPeer : IDisposable
 					break;
 				case KindPong:
 					var echoed = r.U64();
-					var now2 = MicroClock();
-					if (r.Ok && echoed <= (ulong)now2) Rtt.Sample((now2 - (long)echoed) / 1000.0);
+					var nowMicros = MicroClock();
+					if (r.Ok && echoed <= (ulong)nowMicros) Rtt.Sample((nowMicros - (long)echoed) / 1000.0);
 					break;
 				case KindAck:
 					var ackStream = r.U32();
@@ -223,46 +223,46 @@ internal sealed class NetPeer : IDisposable
 
 		// Fill each packet up to the MTU floor less header and tag, so
 		// control frames and data share packets.
-		var w2 = new WireWriter(plain[..MaxPlaintext]);
+		var packet = new WireWriter(plain[..MaxPlaintext]);
 
 		while (_pongsOwed.Count > 0)
 		{
-			Make(ref w2, 9, datagram, send);
-			w2.U8(KindPong); w2.U64(_pongsOwed.Dequeue());
+			EnsureRoom(ref packet, NetWire.PingFrameSize, datagram, send);
+			packet.U8(KindPong); packet.U64(_pongsOwed.Dequeue());
 		}
 		if (now >= _nextPing)
 		{
-			Make(ref w2, 9, datagram, send);
-			w2.U8(KindPing); w2.U64((ulong)MicroClock());
+			EnsureRoom(ref packet, NetWire.PingFrameSize, datagram, send);
+			packet.U8(KindPing); packet.U64((ulong)MicroClock());
 			_nextPing = now + (_burstLeft > 0 ? BurstPingInterval : PingInterval);
 			if (_burstLeft > 0) _burstLeft--;
 		}
 		if (_receiver.AckPending)
 		{
-			Make(ref w2, AckFrameSize, datagram, send);
-			_receiver.WriteAck(ref w2);
+			EnsureRoom(ref packet, AckFrameSize, datagram, send);
+			_receiver.WriteAck(ref packet);
 		}
 		_due.Clear();
 		_sender.CollectDue(now, Rtt, _due);
 		foreach (var seg in _due)
 		{
-			Make(ref w2, StreamFrameHeader + seg.Length, datagram, send);
+			EnsureRoom(ref packet, StreamFrameHeader + seg.Length, datagram, send);
 			seg.LastPacket = _protection.NextPacketNumber; // the Emit below uses this
-			w2.U8(KindStreamData);
-			w2.U32(seg.Seq); w2.U8(seg.Flags); w2.U16((ushort)seg.Length);
-			w2.Bytes(seg.Data.AsSpan(seg.Offset, seg.Length));
+			packet.U8(KindStreamData);
+			packet.U32(seg.Seq); packet.U8(seg.Flags); packet.U16((ushort)seg.Length);
+			packet.Bytes(seg.Data.AsSpan(seg.Offset, seg.Length));
 		}
 		while (_datagrams.Count > 0)
 		{
 			var (channel, data) = _datagrams.Dequeue();
-			Make(ref w2, DatagramFrameHeader + data.Length, datagram, send);
-			w2.U8(KindDatagram);
-			w2.U8(channel); w2.U16((ushort)data.Length); w2.Bytes(data);
+			EnsureRoom(ref packet, DatagramFrameHeader + data.Length, datagram, send);
+			packet.U8(KindDatagram);
+			packet.U8(channel); packet.U16((ushort)data.Length); packet.Bytes(data);
 		}
-		if (w2.Position > 0) Emit(w2.Written, datagram, send);
+		if (packet.Position > 0) Emit(packet.Written, datagram, send);
 	}
 
-	private void Make(ref WireWriter w, int size, Span<byte> datagram, Action<Socket, ReadOnlySpan<byte>, IPEndPoint> send)
+	private void EnsureRoom(ref WireWriter w, int size, Span<byte> datagram, Action<Socket, ReadOnlySpan<byte>, IPEndPoint> send)
 	{
 		if (w.Remaining >= size) return;
 		Emit(w.Written, datagram, send);

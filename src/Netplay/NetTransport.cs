@@ -15,12 +15,12 @@ namespace ASE.Netplay;
 /// it finds hosts on the local network and joins one, by a found host, a typed
 /// address or an invitation code.
 /// </summary>
-public sealed partial class NetTransport : IDisposable
+public sealed class NetTransport : IDisposable
 {
     public const int DefaultPort = 19850;
     /// <summary>The first message type byte of session traffic; lower types are
     /// the transport's own control messages.</summary>
-    public const byte FirstSessionMessage = 0x40;
+    public const byte FirstSessionMessage = NetWire.FirstSessionMessage;
 
     private const long HelloInterval = 500;
     private const long ConnectTimeout = 10000;
@@ -300,9 +300,9 @@ public sealed partial class NetTransport : IDisposable
     {
         if (_peers.TryGetValue(peer, out var p) && p.State != NetPeer.States.Closed)
         {
-            p.SendMessage(Message(3, reason));
+            p.SendMessage(Message(NetWire.MsgReject, reason));
             Flush(p);
-            p.Close(1, reason);
+            p.Close(NetWire.CloseRejected, reason);
         }
     });
 
@@ -310,7 +310,7 @@ public sealed partial class NetTransport : IDisposable
     public void SendMessage(uint peer, byte[] message)
     {
         if (message == null || message.Length == 0 || message[0] < FirstSessionMessage
-            || message.Length > 16_777_216)
+            || message.Length > NetWire.MaxMessage)
             throw new ArgumentException("Not a session message.", nameof(message));
         Post(() => { if (_peers.TryGetValue(peer, out var p) && p.State == NetPeer.States.Connected) p.SendMessage(message); });
     }
@@ -322,7 +322,7 @@ public sealed partial class NetTransport : IDisposable
     /// <summary>Close the link to one peer.</summary>
     public void Disconnect(uint peer) => Post(() =>
     {
-        if (_peers.TryGetValue(peer, out var p)) CloseLocally(p, 0, "disconnected");
+        if (_peers.TryGetValue(peer, out var p)) CloseLocally(p, NetWire.CloseNormal, "disconnected");
     });
 
     /// <summary>
@@ -335,7 +335,7 @@ public sealed partial class NetTransport : IDisposable
         Post(() =>
         {
             foreach (var p in _peers.Values)
-                CloseLocally(p, IsHost ? (byte)2 : (byte)0,
+                CloseLocally(p, IsHost ? NetWire.CloseHostEnded : NetWire.CloseNormal,
                              IsHost ? "the host ended the game" : "disconnected");
             foreach (var p in _peers.Values) Flush(p);   // best effort
             _stop = true;
@@ -442,7 +442,7 @@ public sealed partial class NetTransport : IDisposable
         var now = Now();
 
         // a protected packet of an established connection
-        if (data.Length >= 29 && data[0] == 16)
+        if (data.Length >= NetWire.ProtectedHeader + NetWire.TagSize && data[0] == NetWire.Protected)
         {
             var connectionId = BinaryPrimitives.ReadUInt32BigEndian(data[1..]);
             if (_peers.TryGetValue(connectionId, out var peer) && peer.State != NetPeer.States.Closed)
@@ -453,21 +453,21 @@ public sealed partial class NetTransport : IDisposable
         // a STUN response
         if (Stun.IsStun(data)) { OnStun(data, from); return; }
 
-        if (data.Length < 6 || !data[..4].SequenceEqual(NetWire.Magic)) return;
+        if (data.Length < NetWire.ClearHeader || !data[..4].SequenceEqual(NetWire.Magic)) return;
         var version = data[4];
-        var r = new WireReader(data[6..]);
+        var r = new WireReader(data[NetWire.ClearHeader..]);
         switch (data[5])
         {
-            case 1 when IsHost && data.Length >= 512:
+            case NetWire.Query when IsHost && data.Length >= NetWire.QuerySize:
                 OnQuery(ref r, from, socket); break;
-            case 2 when !IsHost && _discoveryPort != 0:
+            case NetWire.Announce when !IsHost && _discoveryPort != 0:
                 OnAnnounce(ref r, version, from); break;
-            case 3 when IsHost && data.Length == 1200:
+            case NetWire.Hello when IsHost && data.Length == NetWire.MaxDatagram:
                 OnHello(ref r, version, from, socket, now); break;
-            case 4 when _attempt != null: OnRetry(ref r, from, now); break;
-            case 5 when _attempt != null: OnWelcome(ref r, from, socket, now); break;
-            case 6 when _attempt != null: OnRefuse(ref r, version); break;
-            case 7 when !IsHost && data.Length == 14: OnPunch(ref r, from); break;
+            case NetWire.Retry when _attempt != null: OnRetry(ref r, from); break;
+            case NetWire.Welcome when _attempt != null: OnWelcome(ref r, from, socket, now); break;
+            case NetWire.Refuse when _attempt != null: OnRefuse(ref r, version); break;
+            case NetWire.Punch when !IsHost && data.Length == NetWire.PunchSize: OnPunch(ref r, from); break;
         }
     }
 
@@ -506,11 +506,11 @@ public sealed partial class NetTransport : IDisposable
             if (p.State != NetPeer.States.Closed)
             {
                 if (IsHost && p.State == NetPeer.States.Joining && now - p.CreatedAt > JoinTimeout)
-                    p.Close(3, "no JOIN");
+                    p.Close(NetWire.CloseProtocolError, "no JOIN");
                 else if (now - p.LastHeard > SilenceTimeout)
                 {
                     Report(p, p.State, "no answer for 10 seconds: the connection was lost");
-                    p.Close(0, "timed out");
+                    p.Close(NetWire.CloseNormal, "timed out");
                 }
             }
             Flush(p);
@@ -559,9 +559,9 @@ public sealed partial class NetTransport : IDisposable
         _queryNonces.Enqueue(nonce);
         while (_queryNonces.Count > 4) _queryNonces.Dequeue();   // on the loop's own thread
 
-        var q = ClearPacket(stackalloc byte[512], 1);
+        var q = ClearPacket(stackalloc byte[NetWire.QuerySize], NetWire.Query);
         q.U64(nonce);
-        q.PadTo(512);
+        q.PadTo(NetWire.QuerySize);
 
         var targets = new HashSet<IPAddress> { IPAddress.Broadcast, IPAddress.Loopback };   // 255.255.255.255, 127.0.0.1
         foreach (var (address, mask) in LocalNetworks(Now()))
@@ -581,7 +581,7 @@ public sealed partial class NetTransport : IDisposable
         if (!r.Ok || !IsLocal(from.Address)) return;    // local networks only
 
         var linked = 1 + _peers.Values.Count(p => p.State == NetPeer.States.Connected);
-        var a = ClearPacket(stackalloc byte[512], 2);
+        var a = ClearPacket(stackalloc byte[NetWire.QuerySize], NetWire.Announce);
         a.U64(nonce);
         a.Str(_name);
         a.Str(_aseVersion);
@@ -604,7 +604,7 @@ public sealed partial class NetTransport : IDisposable
         var acceptsGuests = r.U8() != 0;
         if (!r.Ok || !_queryNonces.Contains(nonce)) return;
 
-        _events.Enqueue(new HostFound(from, name, aseVersion, game, linked, maximumGuests, acceptsGuests, version == 1));
+        _events.Enqueue(new HostFound(from, name, aseVersion, game, linked, maximumGuests, acceptsGuests, version == NetWire.ProtocolVersion));
     }
 
     /// <summary>Is this address the same network this one is on (or this machine
@@ -742,8 +742,8 @@ public sealed partial class NetTransport : IDisposable
         if (_punchTargets == null) return;
         if (now >= _punchUntil) { _punchTargets = null; return; }
         if (now < _nextPunch) return;
-        var p = ClearPacket(stackalloc byte[14], 7);
-        p.Bytes(_codeTag ?? RandomNumberGenerator.GetBytes(4));
+        var p = ClearPacket(stackalloc byte[NetWire.PunchSize], NetWire.Punch);
+        p.Bytes(_codeTag ?? RandomNumberGenerator.GetBytes(CodeText.TagSize));
         p.Bytes(RandomNumberGenerator.GetBytes(4));   // filler
         foreach (var t in _punchTargets)
             SendRaw(t.AddressFamily == AddressFamily.InterNetwork ? _v4 : _v6, p.Written, t);
@@ -765,7 +765,7 @@ public sealed partial class NetTransport : IDisposable
             Candidates = usable,
             Cookies = new byte[usable.Length][],
             Keys = new KeyExchange(),
-            Nonce = RandomNumberGenerator.GetBytes(16),
+            Nonce = RandomNumberGenerator.GetBytes(NetWire.NonceSize),
             ConnectionId = NewConnectionId(),
             StartedAt = now,
             NextHello = now,
@@ -779,15 +779,15 @@ public sealed partial class NetTransport : IDisposable
     {
         var a = _attempt!;
         var cookie = a.Cookies[candidate];
-        var hello = ClearPacket(stackalloc byte[1200], 3);
+        var hello = ClearPacket(stackalloc byte[NetWire.MaxDatagram], NetWire.Hello);
         hello.Bytes(a.Nonce);
         hello.Bytes(a.Keys.PublicKey);
         hello.U32(a.ConnectionId);
         hello.U8((byte)(cookie?.Length ?? 0));
         if (cookie != null) hello.Bytes(cookie);
-        hello.U8((byte)(a.CodeTag != null ? 1 : 0));
+        hello.U8(a.CodeTag != null ? NetWire.HelloWithCode : (byte)0);
         if (a.CodeTag != null) hello.Bytes(a.CodeTag);
-        hello.PadTo(1200);
+        hello.PadTo(NetWire.MaxDatagram);
         var target = a.Candidates[candidate];
         SendRaw(target.AddressFamily == AddressFamily.InterNetwork ? _v4 : _v6, hello.Written, target);
     }
@@ -826,7 +826,7 @@ public sealed partial class NetTransport : IDisposable
     private void OnPunch(ref WireReader r, IPEndPoint from)
     {
         var a = _attempt;
-        var tag = r.Bytes(4);
+        var tag = r.Bytes(CodeText.TagSize);
         if (!r.Ok) return;
         if (a == null && _peers.Count > 0) return;   // already linked
         if (a == null || a.CodeTag == null)
@@ -853,10 +853,10 @@ public sealed partial class NetTransport : IDisposable
 
     private static IPAddress Unmapped(IPAddress a) => a.IsIPv4MappedToIPv6 ? a.MapToIPv4() : a;
 
-    private void OnRetry(ref WireReader r, IPEndPoint from, long now)
+    private void OnRetry(ref WireReader r, IPEndPoint from)
     {
-        var nonce = r.Bytes(16);
-        var cookie = r.Bytes(16);
+        var nonce = r.Bytes(NetWire.NonceSize);
+        var cookie = r.Bytes(NetWire.CookieSize);
         var candidate = CandidateIndex(from);
         if (!r.Ok || !nonce.SequenceEqual(_attempt!.Nonce)) return;
         if (candidate < 0 && (candidate = AdoptCandidate(from)) < 0) return;
@@ -866,22 +866,22 @@ public sealed partial class NetTransport : IDisposable
 
     private void OnWelcome(ref WireReader r, IPEndPoint from, Socket socket, long now)
     {
-        var nonce = r.Bytes(16);
-        var helloHash = r.Bytes(16);
-        var publicKey = r.Bytes(65);
+        var nonce = r.Bytes(NetWire.NonceSize);
+        var hostNonce = r.Bytes(NetWire.NonceSize);
+        var publicKey = r.Bytes(NetWire.PublicKeySize);
         var connectionId = r.U32();
         var a = _attempt!;
         if (!r.Ok || !nonce.SequenceEqual(a.Nonce)) return;
         if (CandidateIndex(from) < 0 && AdoptCandidate(from) < 0) return;
-        byte[]? secret; secret = a.Keys.Agree(publicKey);
+        var secret = a.Keys.Agree(publicKey);
         if (secret == null) return;
-        var protection = PacketProtection.Create(secret, a.Nonce, helloHash, a.Keys.PublicKey, publicKey, isHost: false, codeSecret: a.CodeSecret);
+        var protection = PacketProtection.Create(secret, a.Nonce, hostNonce, a.Keys.PublicKey, publicKey, isHost: false, codeSecret: a.CodeSecret);
         CryptographicOperations.ZeroMemory(secret);
         var peer = new NetPeer(a.ConnectionId, connectionId, false, from, socket, protection, now) { WithCode = a.CodeSecret != null };
         _peers[peer.LocalId] = peer;
         a.Keys.Dispose();
         _attempt = null;
-        peer.SendMessage(Message(1, _name, _aseVersion));
+        peer.SendMessage(Message(NetWire.MsgJoin, _name, _aseVersion));
         Flush(peer);
         _events.Enqueue(new JoinPending(peer.LocalId, from));
         _nextPeersRefresh = now;
@@ -889,14 +889,14 @@ public sealed partial class NetTransport : IDisposable
 
     private void OnRefuse(ref WireReader r, byte hostVersion)
     {
-        var nonce = r.Bytes(16);
+        var nonce = r.Bytes(NetWire.NonceSize);
         var reason = r.U8();
         if (!r.Ok || !nonce.SequenceEqual(_attempt!.Nonce)) return;
         string text = reason switch
         {
-            1 => $"The host runs a different version of the online-play protocol ({hostVersion}, this ASE speaks 1): both players need the same version of ASE.",
-            3 => "The game is full.",
-            4 => "That invitation code is no longer valid: ask the host for a new one.",
+            NetWire.RefuseVersion => $"The host runs a different version of the online-play protocol ({hostVersion}, this ASE speaks 1): both players need the same version of ASE.",
+            NetWire.RefuseFull => "The game is full.",
+            NetWire.RefuseCode => "That invitation code is no longer valid: ask the host for a new one.",
             _ => "The host is not letting anyone in right now."
         };
         FailAttempt(text);
@@ -915,15 +915,15 @@ public sealed partial class NetTransport : IDisposable
     /// </summary>
     private void OnHello(ref WireReader r, byte version, IPEndPoint from, Socket socket, long now)
     {
-        var nonce = r.Bytes(16);
-        var publicKey = r.Bytes(65);
+        var nonce = r.Bytes(NetWire.NonceSize);
+        var publicKey = r.Bytes(NetWire.PublicKeySize);
         var connectionId = r.U32();
         int cookieLength = r.U8();
         var cookie = r.Bytes(cookieLength);
-        bool withCode = (r.U8() & 1) != 0;
-        var tag = withCode ? r.Bytes(4) : ReadOnlySpan<byte>.Empty;
+        bool withCode = (r.U8() & NetWire.HelloWithCode) != 0;
+        var tag = withCode ? r.Bytes(CodeText.TagSize) : ReadOnlySpan<byte>.Empty;
         if (!r.Ok) return;
-        if (version != 1) { SendRefuse(nonce, 1, from, socket); return; }
+        if (version != NetWire.ProtocolVersion) { SendRefuse(nonce, NetWire.RefuseVersion, from, socket); return; }
         if (withCode) NoteOnce(from, $"A guest with a code reached this computer from {from}.");
         foreach (var existing in _peers.Values)
         {
@@ -932,10 +932,10 @@ public sealed partial class NetTransport : IDisposable
             { SendRaw(socket, existing.WelcomePacket, from); return; }   // the Welcome was lost on the way back
         }
         int occupied = _peers.Values.Count(p => p.State != NetPeer.States.Closed);
-        if (!_accepting || occupied >= _maxGuests) { SendRefuse(nonce, _accepting ? (byte)3 : (byte)2, from, socket); return; }
+        if (!_accepting || occupied >= _maxGuests) { SendRefuse(nonce, _accepting ? NetWire.RefuseFull : NetWire.RefuseNotAccepting, from, socket); return; }
         if (!_cookies.Check(from, cookie, now))
         {
-            var retry = ClearPacket(stackalloc byte[38], 4);
+            var retry = ClearPacket(stackalloc byte[38], NetWire.Retry);
             retry.Bytes(nonce);
             retry.Bytes(_cookies.Make(from, now));
             SendRaw(socket, retry.Written, from);
@@ -944,36 +944,36 @@ public sealed partial class NetTransport : IDisposable
         // a code the host does not have in force
         if (withCode && (_codeTag == null || !tag.SequenceEqual(_codeTag)))
         {
-            SendRefuse(nonce, 4, from, socket);
+            SendRefuse(nonce, NetWire.RefuseCode, from, socket);
             return;
         }
         var keys = new KeyExchange();
         try
         {
-            byte[]? secret; secret = keys.Agree(publicKey);
+            var secret = keys.Agree(publicKey);
             if (secret == null) return;
-            var helloHash = RandomNumberGenerator.GetBytes(16);
-            var protection = PacketProtection.Create(secret, nonce, helloHash, publicKey, keys.PublicKey, isHost: true, codeSecret: withCode ? _codeSecret : null);
+            var hostNonce = RandomNumberGenerator.GetBytes(NetWire.NonceSize);
+            var protection = PacketProtection.Create(secret, nonce, hostNonce, publicKey, keys.PublicKey, isHost: true, codeSecret: withCode ? _codeSecret : null);
             CryptographicOperations.ZeroMemory(secret);
             var peer = new NetPeer(NewConnectionId(), connectionId, true, from, socket, protection, now)
                 { GuestNonce = nonce.ToArray(), WithCode = withCode };
             var welcome = new byte[107];
-            var w = ClearPacket(welcome, 5);
+            var w = ClearPacket(welcome, NetWire.Welcome);
             w.Bytes(nonce);
-            w.Bytes(helloHash);
+            w.Bytes(hostNonce);
             w.Bytes(keys.PublicKey);
             w.U32(peer.LocalId);
             peer.WelcomePacket = welcome;
             _peers[peer.LocalId] = peer;
             SendRaw(socket, welcome, from);
         }
-        finally { keys?.Dispose(); }
+        finally { keys.Dispose(); }
         _nextPeersRefresh = now;
     }
 
     private void SendRefuse(ReadOnlySpan<byte> guestNonce, byte reason, IPEndPoint to, Socket socket)
     {
-        var r = ClearPacket(stackalloc byte[23], 6);
+        var r = ClearPacket(stackalloc byte[23], NetWire.Refuse);
         r.Bytes(guestNonce);
         r.U8(reason);
         SendRaw(socket, r.Written, to);
@@ -985,7 +985,7 @@ public sealed partial class NetTransport : IDisposable
     private void AcceptPeer(NetPeer p)
     {
         p.State = NetPeer.States.Connected;
-        p.SendMessage(Message(2, _name, _aseVersion, _game));
+        p.SendMessage(Message(NetWire.MsgAccept, _name, _aseVersion, _game));
         Flush(p);
         _events.Enqueue(new PeerConnected(p.LocalId, p.Name, p.AseVersion, _game, p.Address));
         _nextPeersRefresh = Now();
@@ -1009,7 +1009,7 @@ public sealed partial class NetTransport : IDisposable
         if (_received.ProtocolError && peer.State != NetPeer.States.Closed)
         {
             Report(peer, peer.State, "the other side sent something this version of ASE does not understand");
-            peer.Close(3, "protocol error");
+            peer.Close(NetWire.CloseProtocolError, "protocol error");
         }
         else if (_received.Closed && priorState != NetPeer.States.Closed)
             Report(peer, priorState, CloseText(_received.CloseReason));
@@ -1055,7 +1055,7 @@ public sealed partial class NetTransport : IDisposable
         switch (type)
         {
             // guest asking the host to join
-            case 1 when IsHost && peer.State == NetPeer.States.Joining:
+            case NetWire.MsgJoin when IsHost && peer.State == NetPeer.States.Joining:
                 peer.Name = r.Str(); peer.AseVersion = r.Str();
                 if (r.Ok)
                 {
@@ -1067,15 +1067,15 @@ public sealed partial class NetTransport : IDisposable
                 break;
 
             // host telling a guest it's in
-            case 2 when !IsHost && peer.State == NetPeer.States.Joining:
+            case NetWire.MsgAccept when !IsHost && peer.State == NetPeer.States.Joining:
                 peer.Name = r.Str(); peer.AseVersion = r.Str(); peer.Game = r.Str();
                 if (r.Ok) { peer.State = NetPeer.States.Connected; _events.Enqueue(new PeerConnected(peer.LocalId, peer.Name, peer.AseVersion, peer.Game, peer.Address)); _nextPeersRefresh = Now(); }
                 break;
 
-            case 3 when !IsHost:
+            case NetWire.MsgReject when !IsHost:
                 var reason = r.Str();
                 _events.Enqueue(new ConnectFailed(string.IsNullOrEmpty(reason) ? "The host declined." : "The host declined: " + reason));
-                peer.Close(0, "declined");
+                peer.Close(NetWire.CloseNormal, "declined");
                 break;
         }
     }
@@ -1102,9 +1102,9 @@ public sealed partial class NetTransport : IDisposable
 
     private string CloseText(byte reason) => reason switch
     {
-        2 => "the host ended the game",
-        1 => "declined",
-        3 => "the other side reported a protocol error",
+        NetWire.CloseHostEnded => "the host ended the game",
+        NetWire.CloseRejected => "declined",
+        NetWire.CloseProtocolError => "the other side reported a protocol error",
         _ => IsHost ? "left the game" : "the host closed the connection"
     };
 
@@ -1127,7 +1127,7 @@ public sealed partial class NetTransport : IDisposable
     {
         var w = new WireWriter(buffer);
         w.Bytes(NetWire.Magic);
-        w.U8(1);
+        w.U8(NetWire.ProtocolVersion);
         w.U8(type);
         return w;
     }

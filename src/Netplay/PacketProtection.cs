@@ -12,12 +12,12 @@ namespace ASE.Netplay;
 /// the plaintext header as AAD. A replayed or too-old datagram is dropped
 /// by number.
 /// </summary>
-internal sealed partial class PacketProtection : IDisposable
+internal sealed class PacketProtection : IDisposable
 {
 	private const int KeySize = 32;
 	private const int IvSize = 12;
-	private const int HeaderSize = 13;
-	private const int TagSize = 16;
+	private const int HeaderSize = NetWire.ProtectedHeader;
+	private const int TagSize = NetWire.TagSize;
 	private const int PacketNumberOffset = 5;
 
 	private readonly AesGcm _sendAead;
@@ -42,11 +42,11 @@ internal sealed partial class PacketProtection : IDisposable
 		ReadOnlySpan<byte> guestPublic, ReadOnlySpan<byte> hostPublic,
 		bool isHost, ReadOnlySpan<byte> codeSecret = default)
 	{
-		var ikm = new byte[guestNonce.Length + hostNonce.Length + codeSecret.Length];
+		var salt = new byte[guestNonce.Length + hostNonce.Length + codeSecret.Length];
 		var at = 0;
-		guestNonce.CopyTo(ikm.AsSpan(at, guestNonce.Length)); at += guestNonce.Length;
-		hostNonce.CopyTo(ikm.AsSpan(at, hostNonce.Length)); at += hostNonce.Length;
-		codeSecret.CopyTo(ikm.AsSpan(at, codeSecret.Length));
+		guestNonce.CopyTo(salt.AsSpan(at, guestNonce.Length)); at += guestNonce.Length;
+		hostNonce.CopyTo(salt.AsSpan(at, hostNonce.Length)); at += hostNonce.Length;
+		codeSecret.CopyTo(salt.AsSpan(at, codeSecret.Length));
 
 		// Public keys in a fixed order, so both ends agree on the
 		// bytes without negotiating which one is "first".
@@ -56,7 +56,7 @@ internal sealed partial class PacketProtection : IDisposable
 		guestPublic.CopyTo(info.AsSpan(p)); p += guestPublic.Length;
 		hostPublic.CopyTo(info.AsSpan(p));
 
-		var keys = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 2 * (KeySize + IvSize), ikm, info);
+		var keys = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 2 * (KeySize + IvSize), salt, info);
 		var guestKey = keys[..KeySize]; var guestIv = keys[KeySize..(KeySize + IvSize)];
 		var hostKey = keys[(KeySize + IvSize)..(2 * KeySize + IvSize)]; var hostIv = keys[(2 * KeySize + IvSize)..];
 		CryptographicOperations.ZeroMemory(keys);
@@ -71,7 +71,7 @@ internal sealed partial class PacketProtection : IDisposable
 	public int Seal(uint connectionId, ReadOnlySpan<byte> plaintext, Span<byte> datagram)
 	{
 		var number = _nextPacket++;
-		datagram[0] = 0x10;
+		datagram[0] = NetWire.Protected;
 		BinaryPrimitives.WriteUInt32BigEndian(datagram[1..], connectionId);
 		BinaryPrimitives.WriteUInt64BigEndian(datagram[PacketNumberOffset..], number);
 
@@ -96,7 +96,7 @@ internal sealed partial class PacketProtection : IDisposable
 		MakeNonce(_recvIv, number, nonce);
 		try
 		{
-			_recvAead.Decrypt(nonce, datagram.Slice(13, cipherLength), datagram.Slice(13 + cipherLength, TagSize), plaintext[..cipherLength], datagram[..13]);
+			_recvAead.Decrypt(nonce, datagram.Slice(HeaderSize, cipherLength), datagram.Slice(HeaderSize + cipherLength, TagSize), plaintext[..cipherLength], datagram[..HeaderSize]);
 		}
 		catch (CryptographicException) { return false; }
 

@@ -38,7 +38,7 @@ internal sealed class ReliableReceiver
         while (_ahead.Remove(_next, out var s))
         {
             _next++;
-            if ((s.Flags & 1) != 0)   // first segment of a message
+            if ((s.Flags & NetWire.SegmentFirst) != 0)   // first segment of a message
             {
                 if (_inMessage)
                     return false;
@@ -52,11 +52,11 @@ internal sealed class ReliableReceiver
             }
 
             _partsSize += s.Data.Length;
-            if (_partsSize > 16 * 1024 * 1024)
+            if (_partsSize > NetWire.MaxMessage)
                 return false;
             _parts.Add(s.Data);
 
-            if ((s.Flags & 2) != 0)   // last segment of a message
+            if ((s.Flags & NetWire.SegmentLast) != 0)   // last segment of a message
             {
                 var message = new byte[_partsSize];
                 int off = 0;

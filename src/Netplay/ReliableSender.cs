@@ -2,7 +2,7 @@ namespace ASE.Netplay;
 
 /// <summary>
 /// Sending half of the reliable channel: segment bookkeeping, the congestion window
-/// and loss detection. Driven by the main thread only.
+/// and loss detection. Driven by the network thread only.
 ///
 /// The congestion window starts at 16 and is multiplied by 0.7 on loss. Loss detection
 /// is QUIC-style: a segment is lost once three later packets have been acknowledged,
@@ -57,12 +57,12 @@ internal sealed class ReliableSender
         int offset = 0;
         do
         {
-            int length = Math.Min(1100, message.Length - offset);
+            int length = Math.Min(NetWire.MaxSegmentData, message.Length - offset);
             byte flags = 0;
             if (offset == 0)
-                flags |= 1;   // first segment of a message
+                flags |= NetWire.SegmentFirst;   // first segment of a message
             if (offset + length == message.Length)
-                flags |= 2;   // last segment of a message
+                flags |= NetWire.SegmentLast;   // last segment of a message
             _queue.Add(new Segment
             {
                 Seq = _nextSeq++,
