@@ -10,7 +10,7 @@ public sealed record PeerLeft(uint Peer, string Name, string Reason, bool WasCon
 public sealed record ConnectFailed(string Reason, bool NoAnswer = false) : NetEvent;
 
 /// <summary>STUN binding answers.</summary>
-public sealed record StunResult(IReadOnlyList<(IPEndPoint Xor, IPEndPoint Mapped)> Answers) : NetEvent;
+public sealed record StunResult(IReadOnlyList<(IPEndPoint Server, IPEndPoint Mapped)> Answers) : NetEvent;
 
 /// <summary>One line of the session log.</summary>
 public sealed record NetLog(string Text, bool Error = false, bool Notable = false) : NetEvent;

@@ -74,7 +74,7 @@ namespace ASE.Netplay
         private const string NameMissing =
             "Type your name first: it is what the other players see.";
 
-        // --- State for the host-side dialog (NetSessionDialog) ---
+        // --- State for the netplay window ---
         public enum Roles { None, Host, Guest }
         /// <summary>What a host's session is for: playing together on one machine (on the local
         /// network or the Internet), or linking each player's own machine by a MIDI or a null-modem
@@ -95,7 +95,7 @@ namespace ASE.Netplay
         public static int Port => _transport?.Port ?? 0;
         public static bool HasIPv6 => _transport?.HasIPv6 ?? false;
         public static bool Active => _transport != null;
-        public static IReadOnlyList<PeerInfo> Peers => _transport?.Peers ?? (IReadOnlyList<PeerInfo>)Array.Empty<PeerInfo>();
+        public static IReadOnlyList<PeerInfo> Peers => _transport?.Peers ?? Array.Empty<PeerInfo>();
         public static string Remote { get; private set; } = "";
 
         /// <summary>Raised once per event from the transport, on the UI thread, from the pump timer.</summary>
@@ -856,9 +856,9 @@ namespace ASE.Netplay
                 _routerClosing = Task.Run(async () =>
                 {
                     // Waits for the open to finish first.
-                    var done = await task.ConfigureAwait(false);
-                    if (done != null)
-                        await done.Release().ConfigureAwait(false);
+                    var mapping = await task.ConfigureAwait(false);
+                    if (mapping != null)
+                        await mapping.Release().ConfigureAwait(false);
                 });
         }
 
@@ -924,7 +924,7 @@ namespace ASE.Netplay
             foreach (var (server, answer) in result.Answers)
                 ColoredConsole.WriteLine($"Online play: {names.GetValueOrDefault(server, server.ToString())} sees this computer as {answer}",
                     Config.ConfigOptions.DebugModes.Quiet);
-            return result.Answers.Select(a => a.Item2).ToList();
+            return result.Answers.Select(a => a.Mapped).ToList();
         }
 
         // --- Joining over the website -------------------------------------------
@@ -990,10 +990,10 @@ namespace ASE.Netplay
                 {
                     case WebStatus.Ok:
                         Link = LinkStates.Used;
-                        var failed = UseAnswer(reply.Text);
-                        ColoredConsole.WriteLine(failed == null
+                        var error = UseAnswer(reply.Text);
+                        ColoredConsole.WriteLine(error == null
                             ? "Online play: a player answered the invitation link: opening the way to them"
-                            : "Online play: [[yellow]]the answer through the link could not be used[[/yellow]]: " + failed,
+                            : "Online play: [[yellow]]the answer through the link could not be used[[/yellow]]: " + error,
                             Config.ConfigOptions.DebugModes.Quiet);
                         StateChanged?.Invoke();
                         return;
@@ -1042,9 +1042,9 @@ namespace ASE.Netplay
             // A link still up is withdrawn from the site.
             if (_hostLink != null && Link == LinkStates.Ready && _mailbox != null)
             {
-                var withdraw = _mailbox;
+                var mailbox = _mailbox;
                 var code = _hostLink;
-                _ = Task.Run(() => withdraw.WithdrawOffer(code, CancellationToken.None));
+                _ = Task.Run(() => mailbox.WithdrawOffer(code, CancellationToken.None));
             }
             _hostLink = null;
             Link = LinkStates.None;
@@ -1166,7 +1166,7 @@ namespace ASE.Netplay
             }
             else
                 host = text;
-            if (portText != null && (!int.TryParse(portText, out port) || port < 1 || port > 65535))
+            if (portText != null && (!int.TryParse(portText, out port) || port < 1 || port > IPEndPoint.MaxPort))
                 return false;
             return host.Length > 0 && !host.Any(char.IsWhiteSpace);
         }

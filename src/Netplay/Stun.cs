@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 
 namespace ASE.Netplay;
 
@@ -13,7 +12,7 @@ public static class Stun
 	/// <summary>Public binding servers, tried in order.</summary>
 	public static readonly (string host, int port)[] Servers =
 	[
-		("stun.cloudflare.com", 3478),
+		("stun.cloudflare.com", DefaultPort),
 		("stun.l.google.com", 19302),
 	];
 

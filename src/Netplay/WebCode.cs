@@ -1,9 +1,5 @@
-using System.Buffers.Binary;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json.Serialization;
 
 namespace ASE.Netplay;
 
