@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Threading;
-using ASE.Netplay;
 
 namespace ASE.Netplay;
 
@@ -138,7 +136,7 @@ public static class InputRecording
             if (version != FormatVersion)
                 throw new InvalidDataException(
                     $"recording format {version} is not supported by this version of ASE");
-            string format = reader.Str();
+            string madeWith = reader.Str();
             seed = (ulong)reader.I64();
             interval = reader.U16();
             recorded = MachineSettings.Read(reader);
@@ -146,9 +144,9 @@ public static class InputRecording
             if (interval == 0)
                 throw new InvalidDataException("corrupt recording header");
 
-            if (format != Config.Version)
+            if (madeWith != Config.Version)
                 ColoredConsole.WriteLine(
-                    $"[[yellow]]This recording was made with ASE {format}[[/yellow]]: any change to the emulation " +
+                    $"[[yellow]]This recording was made with ASE {madeWith}[[/yellow]]: any change to the emulation " +
                     "since then can make the playback drift away from it.",
                     Config.ConfigOptions.DebugModes.Quiet);
         }
@@ -216,9 +214,9 @@ public static class InputRecording
         }
         else
         {
-            started = StartRecording(out var started_at, out error, Config.StartupRecordFrames);
+            started = StartRecording(out var recordingPath, out error, Config.StartupRecordFrames);
             if (started)
-                ColoredConsole.WriteLine($"Recording input into [[green]]{started_at}[[/green]]",
+                ColoredConsole.WriteLine($"Recording input into [[green]]{recordingPath}[[/green]]",
                     Config.ConfigOptions.DebugModes.Quiet);
         }
         if (started) { _exitWhenDone = Config.ExitWhenSessionEnds; return; }

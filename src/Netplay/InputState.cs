@@ -1,8 +1,8 @@
 namespace ASE.Netplay;
 
 /// <summary>
-/// 128 bits of key state (codes 0..127), two Joysticks' states, and the
-/// three mouse buttons. 20 bytes on the wire.
+/// 128 bits of key state (codes 0..127), two joysticks' states, and the
+/// two mouse buttons. 20 bytes on the wire.
 /// </summary>
 public sealed class InputState
 {

@@ -206,7 +206,7 @@ public static class Lockstep
         // The input delay follows the distance to the guests.
         int delay = DelayFor(guests);
         ulong seed = (ulong)Random.Shared.NextInt64();
-        ushort number = (ushort)(_lastEpoch += 1);
+        ushort number = ++_lastEpoch;
 
         byte[] snapshot = null; byte[] shared = null; InputState machine = null; InputState[] states = null;
         if (!ASEMain.RunWhilePaused(() =>
@@ -309,9 +309,9 @@ public static class Lockstep
         // (50 ms when none is known), not zero, so the game does not start with too little delay.
         double known = guests.Where(g => g.RttMs >= 0).Select(g => g.RttMs).DefaultIfEmpty(50.0).Max();
         var distances = guests.Select(g => g.RttMs < 0 ? known : g.RttMs).OrderByDescending(r => r).ToList();
-        double second = distances.Count >= 2 ? (distances[0] + distances[1]) / 2 : distances[0] / 2;
-        double frame = VideoTiming.FRAME_SECONDS * 1000.0;
-        return Math.Clamp((int)Math.Ceiling((second + Math.Max(8.0, second / 2)) / frame) + 1, 2, 15);
+        double longestPathMs = distances.Count >= 2 ? (distances[0] + distances[1]) / 2 : distances[0] / 2;
+        double frameMs = VideoTiming.FRAME_SECONDS * 1000.0;
+        return Math.Clamp((int)Math.Ceiling((longestPathMs + Math.Max(8.0, longestPathMs / 2)) / frameMs) + 1, 2, 15);
     }
 
     /// <summary>
@@ -337,11 +337,11 @@ public static class Lockstep
             var names = new string[players];
             for (int i = 0; i < players; i++) names[i] = r.Str();
             settings = MachineSettings.Read(r);
-            var machine = InputState.FromBytes(r.Bytes(20))
+            var machine = InputState.FromBytes(r.Bytes(InputState.Size))
                 ?? throw new InvalidDataException("corrupt input state");
             var states = new InputState[players];
             for (int i = 0; i < players; i++)
-                states[i] = InputState.FromBytes(r.Bytes(20)) ?? throw new InvalidDataException("corrupt input state");
+                states[i] = InputState.FromBytes(r.Bytes(InputState.Size)) ?? throw new InvalidDataException("corrupt input state");
             int length = r.I32();
             var unpacked = Snapshot.Unpack(r.Bytes(length));
             start = unpacked.Bytes(unpacked.Remaining);
@@ -493,17 +493,17 @@ public static class Lockstep
         switch (message[0])
         {
             case MsgCommand:
-                var command = _current;
-                if (command == null) return true;
-                if (!LockstepExchange.DecodeCommand(message, out var commandEpoch, out int from, out long frame, out var logged)
-                    || commandEpoch != command.Number) return true;
-                int player = command.PlayerOf(peer);
-                if (player < 0 || !command.Exchange.AddCommand(player, from, frame, logged)) return true;
+                var epoch = _current;
+                if (epoch == null) return true;
+                if (!LockstepExchange.DecodeCommand(message, out var commandEpoch, out int from, out long frame, out var command)
+                    || commandEpoch != epoch.Number) return true;
+                int player = epoch.PlayerOf(peer);
+                if (player < 0 || !epoch.Exchange.AddCommand(player, from, frame, command)) return true;
                 // The host passes every machine's command on to the other guests.
-                if (command.Exchange.IsHost)
+                if (epoch.Exchange.IsHost)
                 {
-                    for (int i = 1; i < command.PeerOf.Length; i++)
-                        if (i != player) command.Transport.SendMessage(command.PeerOf[i], message);
+                    for (int i = 1; i < epoch.PeerOf.Length; i++)
+                        if (i != player) epoch.Transport.SendMessage(epoch.PeerOf[i], message);
                 }
                 return true;
             case MsgHash:
@@ -693,10 +693,10 @@ public static class Lockstep
     private sealed class Epoch : MachineInput.IFrameSession
     {
         /// <summary>At most this many of this machine's own events go into one frame; the rest wait.</summary>
-        private const int MaxEventsPerFrame = 100;
+        private const int MaxEventsPerFrame = LockstepExchange.MaxEventsPerFrame;
 
         /// <summary>At most this many of this machine's own commands go into one frame; the rest wait.</summary>
-        private const int MaxCommandsPerFrame = 16;
+        private const int MaxCommandsPerFrame = LockstepExchange.MaxCommandsPerFrame;
 
         public readonly NetTransport Transport;
         public readonly LockstepExchange Exchange;

@@ -182,7 +182,7 @@ public sealed class LockstepExchange
     public byte[] BuildDatagram(int to, long currentFrame)
     {
         if (to == Me || to < 0 || to >= Players || (!IsHost && to != 0)) throw new ArgumentException("No such peer.", nameof(to));
-        var buffer = new byte[1100];
+        var buffer = new byte[NetWire.MaxDatagramData];
         var w = new WireWriter(buffer);
         lock (_lock)
         {
@@ -239,10 +239,10 @@ public sealed class LockstepExchange
                 w.Position = end;
                 sent++;
             }
-            int end2 = w.Position;
+            int blocksEnd = w.Position;
             w.Position = countPos;
             w.U8((byte)sent);
-            w.Position = end2;
+            w.Position = blocksEnd;
         }
         return buffer.AsSpan(0, w.Position).ToArray();
     }
@@ -260,11 +260,11 @@ public sealed class LockstepExchange
         if (from == Me || from < 0 || from >= Players || (!IsHost && from != 0)) return false;
         var r = new WireReader(data);
         ushort epoch = r.U16();
-        uint sent = r.U32();
+        uint currentFrame = r.U32();
         if (!r.Ok || epoch != Epoch) return false;
         lock (_lock)
         {
-            _peerFrame[from] = Math.Max(_peerFrame[from], sent);
+            _peerFrame[from] = Math.Max(_peerFrame[from], currentFrame);
             int heads = r.U8();
             for (int i = 0; i < heads && r.Ok; i++)
             {

@@ -1,4 +1,3 @@
-using ASE.MIDIIO;
 using System;
 using System.Text;
 using System.Collections.Generic;
@@ -115,10 +114,10 @@ public static class MachineInput
                     return;
                 }
             }
-            int count = _captured.Count - 1;
-            if (count >= 0 && _captured[count].Kind == EventKind.MouseMotion)
+            int last = _captured.Count - 1;
+            if (last >= 0 && _captured[last].Kind == EventKind.MouseMotion)
             {
-                _captured[count] = new InputEvent(EventKind.MouseMotion, Clamp16(_captured[count].A + dx), Clamp16(_captured[count].B + dy));
+                _captured[last] = new InputEvent(EventKind.MouseMotion, Clamp16(_captured[last].A + dx), Clamp16(_captured[last].B + dy));
                 return;
             }
             _captured.Add(new InputEvent(EventKind.MouseMotion, Clamp16(dx), Clamp16(dy)));
@@ -252,7 +251,7 @@ public static class MachineInput
         x = (x ^ (x >>> 30)) * unchecked((long)0xBF58476D1CE4E5B9);
         x = (x ^ (x >>> 27)) * unchecked((long)0x94D049BB133111EB);
         x ^= x >>> 31;
-        return (int)((ulong)x % (ulong)VideoTiming.SCANLINES_PER_FRAME);
+        return (int)((ulong)x % VideoTiming.SCANLINES_PER_FRAME);
     }
     public static void Begin(Modes mode, IFrameSession session, ulong seed, bool mouseConnected)
     {

@@ -12,7 +12,7 @@ namespace ASE.Netplay;
 /// Point to point, never fanned out: on a MIDI chain every box repeats what it hears,
 /// so one keyboard plugged in anywhere reaches every synthesiser, and two guests would
 /// hear each other's keys too. Messages are therefore routed along the chain order
-/// (guests, then host): a _MSG that arrives from a neighbour goes to the next one along
+/// (guests, then host): a message that arrives from a neighbour goes to the next one along
 /// and is heard here, and one that arrives from elsewhere is passed on towards the
 /// host. Each machine hears, at most, what the chain would have brought it.
 /// </summary>
@@ -67,7 +67,7 @@ public static class MidiCable
         }
         catch (Exception) { }
     }
-    /// <summary>Handles a _MSG whether or not it is ours. Returns true when it was ours.</summary>
+    /// <summary>Handles a message whether or not it is ours. Returns true when it was ours.</summary>
     public static bool OnMessage(uint peer, byte[] message)
     {
         if (message.Length == 0 || message[0] != MsgMidiBytes)
