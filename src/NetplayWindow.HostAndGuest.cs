@@ -172,8 +172,8 @@ namespace ASE
             who.Children.Add(new TextBlock
             {
                 Classes = { "description" },
-                Text = $"{(p.State == PeerStates.AwaitingDecision ? "Asks to join · " : "")}"
-                     + $"{(p.WithCode ? "with your code · " : "")}"
+                Text = (p.State == PeerStates.AwaitingDecision ? "Asks to join · " : "")
+                     + (p.WithCode ? "with your code · " : "")
                      + $"{p.Address} · ASE {p.AseVersion}",
             });
             grid.Children.Add(who);
@@ -244,7 +244,7 @@ namespace ASE
                     : (viaWeb ? "New link" : "New code");
             ButtonInvite.IsEnabled = !_inviting;
 
-            string relay = $"Asking for your public address{(viaWeb ? $", your router to open the game's port and {web} to keep the link" : ", and your router to open the game's port")}…";
+            string asking = $"Asking for your public address{(viaWeb ? $", your router to open the game's port and {web} to keep the link" : ", and your router to open the game's port")}…";
             TextInviteTitle.Text = link switch
             {
                 NetSession.LinkStates.Ready => "Send this link",
@@ -253,7 +253,7 @@ namespace ASE
                 _ when invitation != null => "Send this code",
                 _ => cabled ? "Players on the Internet?" : "Your invitation",
             };
-            TextInviteHint.Text = _inviting ? relay : link switch
+            TextInviteHint.Text = _inviting ? asking : link switch
             {
                 NetSession.LinkStates.Ready =>
                     "By chat or by mail, to one player: it works once, for ten minutes, and their ASE does the rest. "
@@ -305,7 +305,7 @@ namespace ASE
                 _ when NetSession.Nat == NatKind.Open =>
                     "This computer is on the Internet directly: the code is all they need.",
                 _ =>
-                    $"Your router did not open a port for the game. If they cannot get in, they send you an answer code; "
+                    "Your router did not open a port for the game. If they cannot get in, they send you an answer code; "
                        + $"a player on a phone's connection may also need UDP port {port} forwarded to this computer in your router.",
             };
         }
@@ -384,7 +384,7 @@ namespace ASE
 
         private void OnGameDoubleTapped(object sender, TappedEventArgs e)
         {
-            if ((ListGames.SelectedItem as ListBoxItem) != null) JoinSelectedGame();
+            if (ListGames.SelectedItem is ListBoxItem) JoinSelectedGame();
         }
 
         private void JoinSelectedGame()

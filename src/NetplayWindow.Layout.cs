@@ -163,7 +163,7 @@ public partial class NetplayWindow : Window
 
     private Grid BuildHeader()
     {
-        var headerIcon = Icon("globe2.svg", 22);
+        var headerIcon = SvgIcon("globe2.svg", 22);
         headerIcon.HorizontalAlignment = HorizontalAlignment.Center;
         headerIcon.VerticalAlignment = VerticalAlignment.Center;
 
@@ -231,7 +231,7 @@ public partial class NetplayWindow : Window
             "Use the host's link or code, for shared or cable games.");
         StepGuestWay = Named(Stack(10, CardFindLan, CardWithCode), "StepGuestWay");
 
-        TextName = Named(new TextBox { MaxLength = 32, PlaceholderText = "Player" }, "TextName");
+        TextName = Named(new TextBox { MaxLength = Netplay.NetSession.MaxNameLength, PlaceholderText = "Player" }, "TextName");
         Grid.SetRow(TextName, 1);
         PanelPortLabel = Named(At(Stack(3, Caption("section", "UDP port"), Caption("description", "Default 19850.")), 1),
             "PanelPortLabel");
@@ -437,7 +437,7 @@ public partial class NetplayWindow : Window
 
     private RadioButton OptionCard(string name, string group, string icon, string title, string specs)
     {
-        var glyph = Styled(Icon(icon, 22), "glyph");
+        var glyph = Styled(SvgIcon(icon, 22), "glyph");
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;
 
@@ -460,7 +460,7 @@ public partial class NetplayWindow : Window
 
     private static StackPanel HintRow(TextBlock text)
     {
-        var icon = Icon("info-circle.svg", 14);
+        var icon = SvgIcon("info-circle.svg", 14);
         icon.VerticalAlignment = VerticalAlignment.Top;
         icon.Margin = new Thickness(0, 2, 0, 0);
 
@@ -499,7 +499,7 @@ public partial class NetplayWindow : Window
         return block;
     }
 
-    private static SvgImage Icon(string file, double size)
+    private static SvgImage SvgIcon(string file, double size)
         => new(new Uri("avares://ASE/")) { Path = IconBase + file, Width = size, Height = size };
 
     private static StackPanel Stack(double spacing, params Control[] children)

@@ -42,9 +42,9 @@ namespace ASE
             };
 
             TextLinksHint.Text = _linksBusy ?
-                $"One moment…" :
+                "One moment…" :
                 (choice == LinkChoices.Yes) ?
-                    $"On an invitation page, Open in ASE brings ASE up with the link, ready to join. Taking it out removes ASE as the program for \"ase:\" links." :
+                    "On an invitation page, Open in ASE brings ASE up with the link, ready to join. Taking it out removes ASE as the program for \"ase:\" links." :
                     $"An invitation link clicked in a browser or a chat could bring ASE up with it, ready to join, instead of being copied here. For that, ASE has to be {added}. Only if you want it; you can take it out here at any time.";
 
             ButtonLinksYes.IsVisible = (choice != LinkChoices.Yes);
@@ -167,7 +167,7 @@ namespace ASE
                 "" :
                 (shown.Count == 0 ?
                     $"Looking for games on your network… A host using another port than {RunninConfig.NetplayPort} does not show up here: join it by address." :
-                    $"Double-click a game, or pick it and press Join.");
+                    "Double-click a game, or pick it and press Join.");
 
 
             string signature = string.Join(";", shown.Select(g =>

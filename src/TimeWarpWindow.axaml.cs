@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ASE;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
