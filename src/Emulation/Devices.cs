@@ -8,7 +8,7 @@ public static class VideoTiming
     public const int SCANLINES_PER_FRAME = 313;
 
     /// <summary>313 lines of 512 cycles at the PAL ST's 8.021247 MHz: about 50.05 frames a second.</summary>
-    public const double FRAME_SECONDS = 313 * 512 / 8_021_247.0;
+    public const double FRAME_SECONDS = SCANLINES_PER_FRAME * 512 / 8_021_247.0;
 }
 
 /// <summary>The ROM (the TOS image) and the stand-in's RAM.</summary>
@@ -92,7 +92,7 @@ public static class ACIA
     private static readonly bool[] _keys = new bool[128];
     private static readonly List<byte> _delivered = new();
     private static byte _joy0, _joy1;
-    private static int _mouseX = 160, _mouseY = 100, _buttons; // buttons: bit 1 left, bit 0 right
+    private static int _mouseX = ASEMain.ScreenWidth / 2, _mouseY = ASEMain.ScreenHeight / 2, _buttons; // buttons: bit 1 left, bit 0 right
 
     public static bool MouseConnected { get; private set; } = true;
 

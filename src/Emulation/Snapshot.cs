@@ -7,7 +7,7 @@ namespace ASE;
 
 /// <summary>
 /// A machine saved to bytes and back. A file is the magic, the format version, then length-prefixed
-/// sections: the machine, with media both drives and the hard-disk game, and MachineRandom.
+/// sections: the machine, MachineRandom, then, with media, both drives and the hard-disk game.
 /// </summary>
 public static class Snapshot
 {

@@ -89,11 +89,11 @@ public static class HardDiskGames
         }
 
         // The TOS version from the ROM header, and EmuTOS by its signature.
-        var gemdos = rom[2] << 8 | rom[3];
+        var tosVersion = rom[2] << 8 | rom[3];
         var emutos = rom[44] == 'E' && rom[45] == 'T' && rom[46] == 'O' && rom[47] == 'S';
-        if (!emutos && gemdos < 0x0104)
+        if (!emutos && tosVersion < 0x0104)
         {
-            error = $"Hard-disk games need TOS 1.04 or later, and TOS {gemdos >> 8}.{gemdos & 0xFF:X2} " +
+            error = $"Hard-disk games need TOS 1.04 or later, and TOS {tosVersion >> 8}.{tosVersion & 0xFF:X2} " +
                     "is loaded. Choose a newer one in the Configuration window.";
             return false;
         }
@@ -124,10 +124,10 @@ public static class HardDiskGames
 
         // The start file tells the desktop to run the launcher. EmuTOS gets none, and the warning names the file to start.
         var launch = GemdosHD.HostNameToAtari(FileName(launcher.Path));
-        string start = null;
-        var info = emutos ? null : BuildDesktopInf(rom, "C:\\" + launch);
-        if (info != null)
-            start = gemdos >= 0x0200 ? "NEWDESK.INF" : "DESKTOP.INF";
+        string infName = null;
+        var inf = emutos ? null : BuildDesktopInf(rom, "C:\\" + launch);
+        if (inf != null)
+            infName = tosVersion >= 0x0200 ? "NEWDESK.INF" : "DESKTOP.INF";
         else
             warning = $"{(emutos ? "EmuTOS" : "This TOS")} cannot be told to start the game on its own: " +
                       $"it boots to the desktop, where {launch} on drive C: starts it.";
@@ -136,7 +136,7 @@ public static class HardDiskGames
         byte[] disk = null;
         for (var megabytes = ImageMB; megabytes <= MaxImageMB && disk == null; megabytes *= 2)
         {
-            try { disk = BuildImage(megabytes, game, start, info); }
+            try { disk = BuildImage(megabytes, game, infName, inf); }
             catch (HardDiskFullException) { /* try a larger one */ }
             catch (Exception ex) { error = "Could not build the hard disk for '" + title + "': " + ex.Message; return false; }
         }
@@ -150,7 +150,7 @@ public static class HardDiskGames
         if (!Attach(title, source, disk, out error)) return false;
         ColoredConsole.WriteLine($"Library: hard-disk game [[green]]{title}[[/green]] — {game.Count(e => !e.IsFolder)} files " +
                                  $"from '{Path.GetFileName(source)}', {disk.Length / (1024 * 1024)} MB image, " +
-                                 $"{(info != null ? start + " starts C:\\" + launch : "no autostart")}.", ConfigOptions.DebugModes.Quiet);
+                                 $"{(inf != null ? infName + " starts C:\\" + launch : "no autostart")}.", ConfigOptions.DebugModes.Quiet);
         return true;
     }
 

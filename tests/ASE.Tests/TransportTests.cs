@@ -135,10 +135,10 @@ public class TransportTests
     [Fact]
     public void ProtectionOpensBothWaysAndRefusesReplaysAndAlterations()
     {
-        byte[] secret = RandomNumberGenerator.GetBytes(32), gn = RandomNumberGenerator.GetBytes(16), hn = RandomNumberGenerator.GetBytes(16),
-            gp = RandomNumberGenerator.GetBytes(65), hp = RandomNumberGenerator.GetBytes(65);
-        using var host = PacketProtection.Create(secret, gn, hn, gp, hp, isHost: true);
-        using var guest = PacketProtection.Create(secret, gn, hn, gp, hp, isHost: false);
+        byte[] secret = RandomNumberGenerator.GetBytes(32), guestNonce = RandomNumberGenerator.GetBytes(16), hostNonce = RandomNumberGenerator.GetBytes(16),
+            guestPublic = RandomNumberGenerator.GetBytes(65), hostPublic = RandomNumberGenerator.GetBytes(65);
+        using var host = PacketProtection.Create(secret, guestNonce, hostNonce, guestPublic, hostPublic, isHost: true);
+        using var guest = PacketProtection.Create(secret, guestNonce, hostNonce, guestPublic, hostPublic, isHost: false);
         var plain = new byte[1200];
 
         byte[] Seal(PacketProtection p, uint id, byte[] text)
